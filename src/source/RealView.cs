@@ -316,7 +316,7 @@ internal sealed class Engine
         config.MinTier = 0;
         config.MaxTier = deepest;
 
-        Extras = new AutoGovernor(config, place, Realism.StepName, maxTier: deepest + 1);
+        Extras = new AutoGovernor(config, place, Realism.StepName, tierCount: deepest + 1);
     }
 
     public void OnRealismChanged()
@@ -515,7 +515,7 @@ internal sealed class Engine
             .Append(avg.ToString("0")).Append("</color> / ").Append(target.ToString("0")).Append(" fps");
 
         // Memory is always shown when it matters, even with the status line at its minimum.
-        if (Prefs.MemoryGuard.Value && Memory.HasSample && Memory.Level != MemoryLevel.Normal)
+        if (Prefs.MemoryGuard.Value && Memory.HasSample && Memory.Level != MemoryLevel.Ok)
         {
             bool bad = Memory.Level == MemoryLevel.Critical;
             string label = Memory.CommitBound

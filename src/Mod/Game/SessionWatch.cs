@@ -27,7 +27,7 @@ namespace RealView.Game
         static bool _closed;
         static int _writing;
         static float _nextWrite;
-        static MemoryLevel _writtenLevel = MemoryLevel.Normal;
+        static MemoryLevel _writtenLevel = MemoryLevel.Ok;
 
         /// <summary>How the previous session ended, in a sentence, for the diagnostics panel.</summary>
         public static string LastSessionSummary { get; private set; } = "Checking…";
@@ -61,7 +61,7 @@ namespace RealView.Game
         public static void Tick(MemoryGuard memory)
         {
             if (_path == null || _closed) return;
-            var level = memory.HasSample ? memory.Level : MemoryLevel.Normal;
+            var level = memory.HasSample ? memory.Level : MemoryLevel.Ok;
             if (Clock.Now < _nextWrite && level == _writtenLevel) return;
             // One writer at a time: while the disk is slow, Update would otherwise queue a new
             // one every time it is called.

@@ -102,7 +102,7 @@ namespace RealView.Game
             if (!_captured) Capture();
 
             var level = Prefs.Smoothing.Value;
-            var on = level != SmoothLevel.Default;
+            var on = level != SmoothLevel.Off;
             var max = level == SmoothLevel.Max;
 
             Log.Soft("CPU boost", () => { ApplyCpu(on && Prefs.CpuBoost.Value, max); });
@@ -242,25 +242,25 @@ namespace RealView.Game
         // --- the setting features -------------------------------------------
 
         static bool Enabled(MelonPreferences_Entry<bool> feature) =>
-            Prefs.Smoothing.Value != SmoothLevel.Default && feature.Value;
+            Prefs.Smoothing.Value != SmoothLevel.Off && feature.Value;
 
         void ApplyCpu(bool on, bool max)
         {
             if (on)
             {
-                var normal = _origPriority == 0 ? (uint)Win32.NORMAL_PRIORITY_CLASS : _origPriority;
+                var normal = _origPriority == 0 ? (uint)Win32.NormalPriority : _origPriority;
                 // Under memory pressure: on, but at the priority the game started with. While
                 // memory is almost gone, the game's own threads need every cycle they can get
                 // for garbage collection to keep up.
                 Win32.SetPriority(_memoryPressure ? normal :
-                    max ? Win32.HIGH_PRIORITY_CLASS : Win32.ABOVE_NORMAL_PRIORITY_CLASS);
+                    max ? Win32.HighPriority : Win32.AboveNormalPriority);
                 Win32.SetPowerThrottling(false);
                 if (!_timerApplied) _timerApplied = Win32.BeginTimerPeriod();
                 _cpuApplied = true;
             }
             else if (_cpuApplied)
             {
-                Win32.SetPriority(_origPriority == 0 ? (uint)Win32.NORMAL_PRIORITY_CLASS : _origPriority);
+                Win32.SetPriority(_origPriority == 0 ? (uint)Win32.NormalPriority : _origPriority);
                 Win32.SetPowerThrottling(true);
                 if (_timerApplied) Win32.EndTimerPeriod();
                 _timerApplied = false;
@@ -334,7 +334,7 @@ namespace RealView.Game
         {
             var total = Il2CppAppGC.GetTotalMemory(false);
             var action = _planner.Decide(total, quiet, Loading, Clock.Now);
-            if (action == GcAction.None) return;
+            if (action == GcPlan.None) return;
 
             var t0 = Stopwatch.StartNew();
             Il2CppAppGC.Collect();

@@ -32,4 +32,50 @@ internal sealed class LevelWatch
 
     /// <summary>A load finished without the loaded signal arriving within the fallback delay.</summary>
     public event Action? LoadedFallback;
+
+    // The session in _session has been counted in Loads.
+    private bool _counted;
+
+    /// <summary>
+    /// Follows the game's scene streaming session: a session not seen before is a new load, a
+    /// finished one counts once, and a finished load whose loaded signal does not come in time
+    /// raises <see cref="LoadedFallback"/> once.
+    /// </summary>
+    public void Poll()
+    {
+        var session = Il2CppSLZ.Marrow.SceneStreaming.SceneStreamer.Session;
+        if (session == null) return;
+        float now = Clock.Now;
+
+        if (session.Pointer != _session)
+        {
+            _session = session.Pointer;
+            _counted = false;
+            _waitingForLoaded = true;
+            _doneSince = float.NaN;
+            string title = session.Level != null ? session.Level.Title : "";
+            Status = string.IsNullOrEmpty(title) ? "unnamed level" : title;
+            Loading?.Invoke();
+        }
+
+        if (session.Status != Il2CppSLZ.Marrow.SceneStreaming.StreamStatus.DONE) return;
+
+        if (!_counted)
+        {
+            _counted = true;
+            Loads++;
+        }
+
+        if (!_waitingForLoaded) return;
+        if (float.IsNaN(_doneSince))
+        {
+            _doneSince = now;
+        }
+        else if (now - _doneSince >= LoadedFallbackSeconds)
+        {
+            _waitingForLoaded = false;
+            _doneSince = float.NaN;
+            LoadedFallback?.Invoke();
+        }
+    }
 }

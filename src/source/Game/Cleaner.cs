@@ -458,7 +458,7 @@ namespace RealView.Game
             // Memory pressure counts only with the memory guard on and a reading taken; a clean now
             // counts as critical.
             MemoryLevel thrash = Prefs.MemoryGuard.Value && memory != null && memory.HasSample
-                               ? memory.Level : MemoryLevel.Normal;
+                               ? memory.Level : MemoryLevel.Ok;
 
             _settings.Pressure = now < _boostUntil ? MemoryLevel.Critical : thrash;
         }
@@ -1202,7 +1202,7 @@ namespace RealView.Game
         void MaybeDeepClean(float now, bool paused, MemoryGuard memory)
         {
             if (!paused || !Prefs.ReclaimMemory.Value || memory == null || !memory.HasSample) return;
-            if (!Prefs.MemoryGuard.Value || memory.Level == MemoryLevel.Normal) return;
+            if (!Prefs.MemoryGuard.Value || memory.Level == MemoryLevel.Ok) return;
             if (!memory.CommitBound || now - _lastDeepClean < DeepCleanGapSeconds) return;
 
             _lastDeepClean = now;
