@@ -22,7 +22,7 @@ namespace Host;
 public sealed class Game
 {
     // The crates SelfTest.cs names, and a magazine, as the game's warehouse would hold them.
-    public static readonly SpawnableCrate[] Crates =
+    public readonly SpawnableCrate[] Crates =
     {
         new("c1534c5a-fcfc-4f43-8fb0-d29531393131", "Pistol", CrateKind.Gun),
         new("c1534c5a-6441-40aa-a070-909542617365", "Barrel", CrateKind.Prop),
@@ -30,7 +30,7 @@ public sealed class Game
         new("host.crate.magazine", "Pistol Magazine", CrateKind.Magazine),
     };
 
-    public static readonly LevelCrate[] Levels =
+    public readonly LevelCrate[] Levels =
     {
         new("host.level.hub", "Hub"),
         new("host.level.range", "Range"),
@@ -136,11 +136,11 @@ public sealed class Game
         return child;
     }
 
-    public static LevelCrate? FindLevel(string nameOrBarcode)
+    public LevelCrate? FindLevel(string nameOrBarcode)
         => Levels.FirstOrDefault(l => l.Barcode.ID == nameOrBarcode
                                       || string.Equals(l.Title, nameOrBarcode, StringComparison.OrdinalIgnoreCase));
 
-    public static SpawnableCrate? FindCrate(string nameOrBarcode)
+    public SpawnableCrate? FindCrate(string nameOrBarcode)
         => Crates.FirstOrDefault(c => c.Barcode.ID == nameOrBarcode
                                       || string.Equals(c.Title, nameOrBarcode, StringComparison.OrdinalIgnoreCase));
 

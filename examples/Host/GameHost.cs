@@ -33,17 +33,21 @@ public sealed class GameHost
     /// <summary>The loader loads the mods, the game starts and loads its first level.</summary>
     public void Start()
     {
-        Application.QuitRequested += () => _quit = true;
-        SceneStreamer.LoadRequested += barcode =>
-        {
-            var level = Game.FindLevel(barcode.ID);
-            if (level != null) BeginLoad(level);
-        };
+        Application.QuitRequested += OnQuitRequested;
+        SceneStreamer.LoadRequested += OnLoadRequested;
         _loader.LoadAll(Directory.GetCurrentDirectory());
         _game.SetUp();
         Hooking.RaiseMarrowGameStarted();
-        BeginLoad(Game.Levels[0]);
+        BeginLoad(_game.Levels[0]);
         while (Loading) Frame();
+    }
+
+    private void OnQuitRequested() => _quit = true;
+
+    private void OnLoadRequested(Il2CppSLZ.Marrow.Warehouse.Barcode barcode)
+    {
+        var level = _game.FindLevel(barcode.ID);
+        if (level != null) BeginLoad(level);
     }
 
     public void BeginLoad(Il2CppSLZ.Marrow.Warehouse.LevelCrate level)
@@ -99,7 +103,7 @@ public sealed class GameHost
         {
             Frame();
             if (Loading) continue;
-            if (lines.TryTake(out var command)) Execute(command);
+            if (lines.TryTake(out var command)) Try(command);
             else if (lines.IsCompleted) break;
         }
         Quit();
@@ -109,7 +113,19 @@ public sealed class GameHost
     {
         _loader.Quit();
         _quit = true;
+        Application.QuitRequested -= OnQuitRequested;
+        SceneStreamer.LoadRequested -= OnLoadRequested;
         Console.WriteLine("[Game] Quit.");
+    }
+
+    // A mistyped value is the player's slip, not the game's end.
+    private void Try(string command)
+    {
+        try { Execute(command); }
+        catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException)
+        {
+            Console.WriteLine("Could not do that: " + ex.Message);
+        }
     }
 
     /// <summary>One command of the prompt; false when it quits.</summary>
@@ -234,10 +250,10 @@ public sealed class GameHost
 
     private void Spawn(string name)
     {
-        var crate = Game.FindCrate(name);
+        var crate = _game.FindCrate(name);
         if (crate == null)
         {
-            Console.WriteLine($"No crate '{name}'. Crates: {string.Join(", ", Game.Crates.Select(c => c.Title))}");
+            Console.WriteLine($"No crate '{name}'. Crates: {string.Join(", ", _game.Crates.Select(c => c.Title))}");
             return;
         }
         var head = _game.Head;
@@ -270,8 +286,8 @@ public sealed class GameHost
 
     private void Load(string name)
     {
-        var level = Game.FindLevel(name);
-        if (level == null) Console.WriteLine($"No level '{name}'. Levels: {string.Join(", ", Game.Levels.Select(l => l.Title))}");
+        var level = _game.FindLevel(name);
+        if (level == null) Console.WriteLine($"No level '{name}'. Levels: {string.Join(", ", _game.Levels.Select(l => l.Title))}");
         else BeginLoad(level);
     }
 
