@@ -87,10 +87,16 @@ namespace Il2CppInterop.Runtime.Injection
     {
         private static readonly Dictionary<Type, Type[]> Registered = new();
 
+        // Host control: the runtime refuses to inject classes, as Il2CppInterop does when it cannot.
+        public static bool Refuse { get; set; }
+
         public static bool IsTypeRegisteredInIl2Cpp<T>() => Registered.ContainsKey(typeof(T));
 
         public static void RegisterTypeInIl2Cpp<T>(RegisterTypeOptions options)
-            => Registered[typeof(T)] = options?.Interfaces ?? Array.Empty<Type>();
+        {
+            if (Refuse) throw new NotSupportedException("Il2CppInterop could not inject " + typeof(T).Name);
+            Registered[typeof(T)] = options?.Interfaces ?? Array.Empty<Type>();
+        }
 
         public static IntPtr DerivedConstructorPointer<T>() => IntPtr.Zero;
 

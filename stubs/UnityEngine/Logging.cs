@@ -53,12 +53,22 @@ namespace UnityEngine
         }
     }
 
-    // The game's own handler.
+    // The game's own handler. As Unity does, Player.log gets the caller's stack trace under each
+    // line unless Application's StackTraceLogType for that log type is None.
     internal sealed class DebugLogHandler : ILogHandler
     {
         public override void LogFormat(LogType logType, Object context, string format,
             Il2CppReferenceArray<Il2CppSystem.Object> args)
-            => PlayerLog.Write(args is { Length: > 0 } ? string.Format(format, args.Cast<object>().ToArray()) : format);
+            => PlayerLog.Write(args is { Length: > 0 } ? string.Format(format, args.Cast<object>().ToArray()) : format,
+                Application.GetStackTraceLogType(logType) == StackTraceLogType.None ? null : CallerStack());
+
+        // The frames below Debug's and Logger's own, in Unity's "Type:Method ()" form.
+        private static string CallerStack()
+        {
+            var frames = new System.Diagnostics.StackTrace(1).GetFrames();
+            int from = Array.FindLastIndex(frames, f => f.GetMethod()?.DeclaringType is { } t && (t == typeof(Debug) || t == typeof(Logger))) + 1;
+            return string.Join("\n", frames.Skip(from).Select(f => f.GetMethod()?.DeclaringType?.FullName + ":" + f.GetMethod()?.Name + " ()"));
+        }
 
         public override void LogException(Il2CppSystem.Exception exception, Object context)
             => PlayerLog.Write("Exception: " + (exception?.Message ?? "null"), exception?.StackTrace);

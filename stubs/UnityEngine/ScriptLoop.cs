@@ -68,7 +68,8 @@ namespace UnityEngine
                 text.Append(method.DeclaringType?.FullName).Append('.').Append(method.Name).Append(" (").Append(parameters).Append(')');
                 if (frame.GetFileName() is { } file) text.Append(" (at ").Append(file).Append(':').Append(frame.GetFileLineNumber()).Append(')');
                 text.Append('\n');
-                if (method == message || method.MethodHandle == message.MethodHandle) break;
+                // A method patched with Harmony runs as a dynamic method, which has no handle.
+                if (method == message || method is not System.Reflection.Emit.DynamicMethod && method.MethodHandle == message.MethodHandle) break;
             }
             return text.ToString();
         }

@@ -56,11 +56,22 @@ namespace UnityEngine.XR
             return running;
         }
 
-        // No compositor here counts dropped frames.
+        // The compositor's count of refreshes that showed an old frame because the new one was late.
+        private int _droppedFrames;
+
+        // Host control: the game delivered a frame that took this many seconds. Each refresh it
+        // took beyond its own (with a tenth of one as slack for timing jitter) was dropped.
+        public void FrameDelivered(float seconds)
+        {
+            if (!running || refreshRate <= 0f) return;
+            int refreshes = (int)System.Math.Ceiling(seconds * refreshRate - 0.1f);
+            if (refreshes > 1) _droppedFrames += refreshes - 1;
+        }
+
         public bool TryGetDroppedFrameCount(out int droppedFrameCount)
         {
-            droppedFrameCount = 0;
-            return false;
+            droppedFrameCount = _droppedFrames;
+            return running;
         }
 
         // No GPU here, so there is no GPU time to report.
