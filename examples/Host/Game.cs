@@ -62,7 +62,8 @@ public sealed class Game
         GraphicsManager.graphicsSettings = saved;
         DataManager.Settings = new PlayerSettings { GraphicsSettings = saved };
 
-        var asset = new UniversalRenderPipelineAsset { name = "BONELAB URP Asset" };
+        // The game's shadows reach 25 m (RealView's Far Shadows raise it to 50 m).
+        var asset = new UniversalRenderPipelineAsset { name = "BONELAB URP Asset", shadowDistance = 25f };
         UniversalRenderPipeline.asset = asset;
         GraphicsManager.CustomPipelineAsset = asset;
 
@@ -160,6 +161,8 @@ public sealed class Game
         Hooking.RaiseLevelLoading(info);
         yield return 1.5f;
 
+        Console.WriteLine($"[Game] Streaming {level.Title} in: background loading {Application.backgroundLoadingPriority}, " +
+                          $"uploads {QualitySettings.asyncUploadTimeSlice} ms a frame into a {QualitySettings.asyncUploadBufferSize} MB buffer.");
         BuildLevel(level);
         SceneStreamer.FinishLoad();
         yield return 0.5f;
@@ -180,8 +183,13 @@ public sealed class Game
             Level(texture.name, Vector3.zero).AddComponent<MeshFilter>().gameObject.AddComponent<Renderer>().sharedMaterial = SurfaceMaterial(texture);
         }
 
+        // The Hub's table holds magazines only, so the pistol's and the barrel's pools hold nothing but
+        // what the player (or SelfTest.cs) spawns there; the other levels place a pistol, a barrel and
+        // a magazine.
         int n = 0;
-        foreach (var crate in Crates.Where(c => c.Kind != CrateKind.Npc))
+        var placed = level == Levels[0] ? Enumerable.Repeat(FindCrate("host.crate.magazine")!, 3)
+                                        : Crates.Where(c => c.Kind != CrateKind.Npc);
+        foreach (var crate in placed)
         {
             var spawner = Level($"CrateSpawner {crate.Title}", new Vector3(-3f + 2f * n++, 0.5f, 6f)).AddComponent<CrateSpawner>();
             spawner.crateBarcode = crate.Barcode.ID;

@@ -1,8 +1,12 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
+using System.Reflection;
 using BoneLib;
 using BoneLib.BoneMenu;
+using Il2CppHorizonBasedAmbientOcclusion.Universal;
+using Il2CppInterop.Runtime;
+using Il2CppSLZ.Bonelab.SaveData;
 using Il2CppSLZ.Marrow.SceneStreaming;
 using MelonLoader;
 using UnityEngine;
@@ -30,12 +34,12 @@ public sealed class GameHost
 
     public IReadOnlyList<MelonBase> Melons => _loader.Melons;
 
-    /// <summary>The loader loads the mods, the game starts and loads its first level.</summary>
-    public void Start()
+    /// <summary>The loader loads the mods (and any mod assemblies handed over), the game starts and loads its first level.</summary>
+    public void Start(params System.Reflection.Assembly[] mods)
     {
         Application.QuitRequested += OnQuitRequested;
         SceneStreamer.LoadRequested += OnLoadRequested;
-        _loader.LoadAll(Directory.GetCurrentDirectory());
+        _loader.LoadAll(Directory.GetCurrentDirectory(), mods);
         _game.SetUp();
         Hooking.RaiseMarrowGameStarted();
         BeginLoad(_game.Levels[0]);
@@ -64,6 +68,8 @@ public sealed class GameHost
         if (due - now > 0.002) Thread.Sleep(TimeSpan.FromSeconds(due - now - 0.001));
         while ((now = _clock.Elapsed.TotalSeconds) < due) Thread.SpinWait(50);
         Time.Advance((float)(now - _lastFrame));
+        foreach (var display in SubsystemManager.Instances.OfType<UnityEngine.XR.XRDisplaySubsystem>())
+            display.FrameDelivered(Time.unscaledDeltaTime);
         _lastFrame = now;
 
         MelonEvents.OnFixedUpdate.Invoke();
@@ -147,10 +153,14 @@ public sealed class GameHost
             case "yes": case "no": Answer(verb == "yes"); break;
             case "spawn": Spawn(rest); break;
             case "hold": Hold(rest); break;
+            case "holster": Holster(rest); break;
             case "load": Load(rest); break;
             case "cost": FrameCostMs = double.Parse(rest, CultureInfo.InvariantCulture); break;
             case "turn": Turn(float.Parse(rest, CultureInfo.InvariantCulture)); break;
             case "wait": Wait(double.Parse(rest, CultureInfo.InvariantCulture)); break;
+            case "picture": Picture(); break;
+            case "hud": ShowHud(); break;
+            case "game": GameGraphics(rest); break;
             case "quit": _quit = true; return false;
             default: Console.WriteLine("Unknown command; type 'help'."); break;
         }
@@ -159,7 +169,8 @@ public sealed class GameHost
 
     public const string Help =
         "show | open <page> | back | press <element> | set <element> <value> | yes | no\n" +
-        "spawn <crate> | hold <left|right> <item|nothing> | load <level> | cost <ms> | turn <degrees> | wait <seconds> | quit";
+        "spawn <crate> [<meters>] | hold <left|right> <item|nothing> | holster <item|nothing> | load <level> | cost <ms> | turn <degrees> | wait <seconds> | hud\n" +
+        "game [<GraphicsManager method> [<value>]] | picture | quit";
 
     private static void Show()
     {
@@ -248,8 +259,14 @@ public sealed class GameHost
         else Menu.AnswerDialog(yes);
     }
 
-    private void Spawn(string name)
+    // A crate is spawned in front of the player, 1.5 m away or as far as asked (the spawn gun's aim).
+    private void Spawn(string text)
     {
+        int cut = text.LastIndexOf(' ');
+        float meters = 1.5f;
+        bool far = cut > 0 && float.TryParse(text[(cut + 1)..], NumberStyles.Float, CultureInfo.InvariantCulture, out meters);
+        string name = far ? text[..cut].Trim() : text;
+        if (!far) meters = 1.5f;
         var crate = _game.FindCrate(name);
         if (crate == null)
         {
@@ -259,7 +276,7 @@ public sealed class GameHost
         var head = _game.Head;
         var forward = head.forward;
         forward.y = 0;
-        var at = head.position + forward.normalized * 1.5f - Vector3.up * 0.7f;
+        var at = head.position + forward.normalized * meters - Vector3.up * 0.7f;
         HelperMethods.SpawnCrate(crate.Barcode.ID, at, Quaternion.identity, Vector3.one, false,
             go => Console.WriteLine($"[Game] Spawned {go.name} at {at}"), null);
     }
@@ -282,6 +299,113 @@ public sealed class GameHost
             .FirstOrDefault();
         hand.m_CurrentAttachedGO = held?.gameObject;
         Console.WriteLine(held == null ? $"[Game] No '{item}' to hold." : $"[Game] Holding {held.gameObject.name}.");
+    }
+
+    // The game's own graphics code: its menu buttons (e.g. IncreaseRenderScale) or another of the
+    // GraphicsManager's public methods, called as the game calls them; then what the renderer runs with.
+    private static void GameGraphics(string text)
+    {
+        var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length > 0)
+        {
+            var method = typeof(GraphicsManager).GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .FirstOrDefault(m => !m.IsSpecialName && m.GetParameters().Length == words.Length - 1
+                                     && string.Equals(m.Name, words[0], StringComparison.OrdinalIgnoreCase));
+            if (method == null)
+            {
+                Console.WriteLine($"No GraphicsManager method '{text}'.");
+                return;
+            }
+            var args = method.GetParameters().Select((p, i) => p.ParameterType.IsEnum
+                ? Enum.Parse(p.ParameterType, words[i + 1], true)
+                : Convert.ChangeType(words[i + 1], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            Console.WriteLine($"[Game] GraphicsManager.{method.Name}({string.Join(", ", args)})");
+            method.Invoke(null, args);
+        }
+        var a = GraphicsManager.CustomPipelineAsset;
+        var s = GraphicsManager.graphicsSettings;
+        var hbao = GraphicsManager.MainVolumeProfile?.components.OfType<HBAO>().FirstOrDefault();
+        bool FeatureOn(int i) => i >= 0 && GraphicsManager.CustomRendererData.rendererFeatures[i].isActive;
+        var inv = CultureInfo.InvariantCulture;
+        var biases = Resources.FindObjectsOfTypeAll(Il2CppType.Of<Texture2D>()).OfType<Texture2D>()
+            .Where(t => t.mipmapCount > 1).GroupBy(t => t.mipMapBias)
+            .Select(g => $"{g.Key.ToString("0.##", inv)} on {g.Count()}");
+        Console.WriteLine("[Game] Renderer: " + string.Create(inv,
+            $"render scale {a.renderScale:0.00}, MSAA {a.msaaSampleCount}, post AA {GraphicsManager.ActivePostAA}, " +
+            $"shadows {(a.supportsMainLightShadows ? a.mainLightShadowmapResolution + " px" : "off")} to {a.shadowDistance:0} m in {a.shadowCascadeCount} cascades, " +
+            $"ambient occlusion {(FeatureOn(GraphicsManager.HBAOFeature) ? $"on ({hbao?.GetQuality()})" : "off")} at strength {hbao?.GetAoIntensity():0.##}, " +
+            $"reflections {(a.enableSSR ? a.maxSsrSteps + " steps" : "off")}, volumetrics {GraphicsManager.ActiveVolumetrics}, " +
+            $"bloom {(FeatureOn(GraphicsManager.BloomFeature) ? "on" : "off")}, LOD bias {QualitySettings.lodBias:0.00}, " +
+            $"foveation {GraphicsManager.ActiveFoveation}, anisotropic {QualitySettings.anisotropicFiltering}, " +
+            $"texture mip bias {string.Join(", ", biases)}"));
+        Console.WriteLine("[Game] Saved settings: " + string.Create(inv,
+            $"render scale {s.RenderScale}, MSAA {s.MSAA}, SMAA {s.SMAA}, shadows {s.Shadows}, cascades {s.ShadowCascade}, " +
+            $"HBAO {s.HBAO}, SSR {s.SSR}, volumetrics {s.Volumetrics}, bloom {s.Bloom}, LOD bias {s.LODBias}, foveation {s.FoveatedPresetSetting}"));
+    }
+
+    // What the player sees floating in front of them: each text label that is shown (RealView's
+    // HUD), where it is from the eyes and how big, and its text without the colour tags.
+    private void ShowHud()
+    {
+        var head = _game.Head;
+        var labels = Object.FindObjectsOfType<Il2CppTMPro.TextMeshPro>().Where(t => t.gameObject.activeInHierarchy).ToList();
+        if (labels.Count == 0) Console.WriteLine("[Game] No HUD in view.");
+        foreach (var label in labels)
+        {
+            var at = label.transform.position;
+            Console.WriteLine(string.Create(CultureInfo.InvariantCulture,
+                $"[Game] {label.gameObject.name} at {at}, {(at - head.position).magnitude:0.00} m from the eyes, text size {label.fontSize:0.###}:"));
+            foreach (var line in Plain(label.text).Split('\n')) Console.WriteLine("  | " + line);
+        }
+    }
+
+    // The player holsters the nearest copy of a gun not already in a hand or a holster, in the first
+    // empty holster; "nothing" empties the holsters.
+    private static void Holster(string item)
+    {
+        var slots = Player.RigManager.inventory.bodySlots.Select(s => s.inventorySlotReceiver).ToList();
+        if (item == "nothing" || item == "")
+        {
+            foreach (var slot in slots) slot._slottedWeapon = null;
+            Console.WriteLine("[Game] The holsters are empty.");
+            return;
+        }
+        var free = slots.FirstOrDefault(s => s._slottedWeapon == null);
+        var weapon = Object.FindObjectsOfType<Il2CppSLZ.Marrow.WeaponSlot>()
+            .Where(w => Same(w.gameObject.name, item)
+                        && slots.All(s => s._slottedWeapon != w)
+                        && Player.LeftHand.m_CurrentAttachedGO != w.gameObject
+                        && Player.RightHand.m_CurrentAttachedGO != w.gameObject)
+            .OrderBy(w => (w.transform.position - Player.Head.position).sqrMagnitude)
+            .FirstOrDefault();
+        if (free == null) Console.WriteLine("[Game] Every holster is full.");
+        else if (weapon == null) Console.WriteLine($"[Game] No '{item}' that fits a holster.");
+        else
+        {
+            free._slottedWeapon = weapon;
+            Console.WriteLine($"[Game] {weapon.gameObject.name} is in the {free.gameObject.name}.");
+        }
+    }
+
+    // What the picture gets from the volumes and the upscaler: each enabled volume the camera blends
+    // (lowest priority first) with the values its components override, then the upscaling filter.
+    private static void Picture()
+    {
+        var inv = CultureInfo.InvariantCulture;
+        static string Value(object? v) => v is float f ? f.ToString("0.##", CultureInfo.InvariantCulture) : $"{v}";
+        foreach (var volume in Object.FindObjectsOfType<UnityEngine.Rendering.Volume>().Where(v => v.enabled).OrderBy(v => v.priority))
+        {
+            var components = volume.sharedProfile.components.Where(c => c.active)
+                .Select(c => (c.GetType().Name, Values: c.GetType().GetFields()
+                    .Select(f => (f.Name, Parameter: f.GetValue(c) as UnityEngine.Rendering.VolumeParameter))
+                    .Where(x => x.Parameter is { overrideState: true })
+                    .Select(x => x.Name + " " + Value(x.Parameter!.GetType().GetProperty("value")!.GetValue(x.Parameter))).ToList()))
+                .Where(c => c.Values.Count > 0)
+                .Select(c => c.Name + " " + string.Join(", ", c.Values));
+            Console.WriteLine(string.Create(inv, $"[Game] Volume {volume.name}, priority {volume.priority}, weight {volume.weight:0.##}: {string.Join(" · ", components)}"));
+        }
+        var asset = UnityEngine.Rendering.Universal.UniversalRenderPipeline.asset;
+        Console.WriteLine(string.Create(inv, $"[Game] Upscaling {asset.upscalingFilter}, FSR sharpness {asset.fsrSharpness:0.##}{(asset.fsrOverrideSharpness ? " (overridden)" : "")}"));
     }
 
     private void Load(string name)

@@ -13,19 +13,21 @@ public sealed class Loader
 
     public IReadOnlyList<MelonBase> Melons => _melons;
 
-    /// <summary>RealView.dll from beside the host, then every Mods/*.dll of the game folder.</summary>
-    public void LoadAll(string gameFolder)
+    /// <summary>
+    /// RealView.dll from beside the host, then every Mods/*.dll of the game folder, then any mod
+    /// assemblies already loaded that the caller hands over (a test's own "other mod").
+    /// </summary>
+    public void LoadAll(string gameFolder, params Assembly[] loaded)
     {
         var files = new List<string> { Path.Combine(AppContext.BaseDirectory, "RealView.dll") };
         var mods = Path.Combine(gameFolder, "Mods");
         if (Directory.Exists(mods)) files.AddRange(Directory.GetFiles(mods, "*.dll").OrderBy(f => f));
-        foreach (var file in files)
+        foreach (var assembly in files.Select(Assembly.LoadFrom).Concat(loaded))
         {
-            var assembly = Assembly.LoadFrom(file);
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>();
             if (info == null)
             {
-                Console.WriteLine($"[MelonLoader] {Path.GetFileName(file)} has no [MelonInfo]; skipped.");
+                Console.WriteLine($"[MelonLoader] {Path.GetFileName(assembly.Location)} has no [MelonInfo]; skipped.");
                 continue;
             }
             var melon = (MelonBase)Activator.CreateInstance(info.SystemType)!;

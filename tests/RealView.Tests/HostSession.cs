@@ -20,14 +20,15 @@ internal sealed class HostSession : IDisposable
     private readonly StringWriter _out = new();
     private bool _quit;
 
-    public HostSession(string? folder = null)
+    /// <param name="mods">Mod assemblies already loaded (a test's own "other mod"), handed to the loader after Mods/.</param>
+    public HostSession(string? folder = null, params System.Reflection.Assembly[] mods)
     {
         Folder = folder ?? Directory.CreateTempSubdirectory("realview-").FullName;
         Directory.SetCurrentDirectory(Folder);
         Console.SetOut(_out);
         FreshGame();
         Host = new GameHost();
-        Host.Start();
+        Host.Start(mods);
     }
 
     public string Folder { get; }
