@@ -41,6 +41,17 @@ public sealed class Game
 
     public Transform Head => Player.Head;
 
+    private static readonly Vector3 HeadRest = new(0, 1.7f, 0);
+
+    /// <summary>
+    /// A player wearing the headset never holds their head quite still: a few millimetres of sway,
+    /// which is how the game (and the mod) tell a player from a headset lying on the desk.
+    /// </summary>
+    public void Sway(double seconds)
+    {
+        Head.position = HeadRest + new Vector3(0.004f * (float)Math.Sin(seconds * 2.1), 0.003f * (float)Math.Sin(seconds * 1.3), 0);
+    }
+
     /// <summary>Sets up what BONELAB holds once it has started, with the player's saved graphics.</summary>
     public void SetUp()
     {
@@ -52,7 +63,7 @@ public sealed class Game
             SMAA = SettingLevel.Low,
             Shadows = SettingLevel.Medium,
             ShadowCascade = 2,
-            HBAO = SettingLevel.Off,
+            HBAO = SettingLevel.Low,
             SSR = SettingLevel.Off,
             Volumetrics = SettingLevel.Low,
             Bloom = SettingLevel.Medium,
@@ -108,7 +119,7 @@ public sealed class Game
         Object.DontDestroyOnLoad(rigObject);
         var rig = rigObject.AddComponent<RigManager>();
 
-        var head = Child(rigObject, "Head", new Vector3(0, 1.7f, 0));
+        var head = Child(rigObject, "Head", HeadRest);
         var camera = head.AddComponent<Camera>();
         Camera.main = camera;
 
@@ -150,7 +161,7 @@ public sealed class Game
     /// BoneLib's OnLevelLoading, the loading screen, the level built, the session done, the player
     /// spawned (OnLevelLoaded).
     /// </summary>
-    public IEnumerable<float> LoadLevel(LevelCrate level)
+    public IEnumerable<float> LoadLevel(LevelCrate level, float loadingScreenSeconds = 1.5f)
     {
         Console.WriteLine($"[Game] Loading {level.Title}...");
         var info = new LevelInfo(level);
@@ -159,13 +170,13 @@ public sealed class Game
         SceneStreamer.BeginLoad(level);
         GameObject.ActiveSceneName = level.Title;
         Hooking.RaiseLevelLoading(info);
-        yield return 1.5f;
+        yield return loadingScreenSeconds;
 
         Console.WriteLine($"[Game] Streaming {level.Title} in: background loading {Application.backgroundLoadingPriority}, " +
                           $"uploads {QualitySettings.asyncUploadTimeSlice} ms a frame into a {QualitySettings.asyncUploadBufferSize} MB buffer.");
         BuildLevel(level);
         SceneStreamer.FinishLoad();
-        yield return 0.5f;
+        yield return loadingScreenSeconds / 3;
 
         Hooking.RaiseLevelLoaded(info);
         Console.WriteLine($"[Game] {level.Title} loaded.");

@@ -42,7 +42,8 @@ public sealed class GameHost
         _loader.LoadAll(Directory.GetCurrentDirectory(), mods);
         _game.SetUp();
         Hooking.RaiseMarrowGameStarted();
-        BeginLoad(_game.Levels[0]);
+        // The level the game starts in is up quickly; a level the player loads has its loading screen.
+        _load = _game.LoadLevel(_game.Levels[0], 0.45f).GetEnumerator();
         while (Loading) Frame();
     }
 
@@ -68,6 +69,7 @@ public sealed class GameHost
         if (due - now > 0.002) Thread.Sleep(TimeSpan.FromSeconds(due - now - 0.001));
         while ((now = _clock.Elapsed.TotalSeconds) < due) Thread.SpinWait(50);
         Time.Advance((float)(now - _lastFrame));
+        _game.Sway(now);
         foreach (var display in SubsystemManager.Instances.OfType<UnityEngine.XR.XRDisplaySubsystem>())
             display.FrameDelivered(Time.unscaledDeltaTime);
         _lastFrame = now;

@@ -172,7 +172,7 @@ public sealed class LookAndDiagnosticsJobsTests
     public void BrokenScriptGuard_FindsAndSilencesAThrowingScript_SwitchesItOffButNeverTheRigs_AndTurnsItBackOn()
     {
         using var s = new HostSession(null, typeof(NoisyTestMod).Assembly);
-        Assert.Contains("[Notification] RealView: Found broken NoisyScript on Noisy Spinner", s.Output);
+        Assert.Contains("[Notification] RealView: Found broken NoisyScript on Noisy Spinner", s.Run("wait 1.5"));
 
         s.Run("open RealView/Smoothness", "set Log Spam Shield off", "set Switch Off Broken Scripts on");
         // The other mod leaves another broken script in the level, and one on the player's rig.
