@@ -86,33 +86,6 @@ static int read_kb_fields(const char *path, const char *const *keys, uint64_t *v
     return found;
 }
 
-/* The size of the user address space: the power of two just above the highest user mapping,
- * which is the main thread's stack at the top of the space. */
-static uint64_t address_space_size(void)
-{
-    FILE *file = fopen("/proc/self/maps", "r");
-    if (file == NULL)
-        return 0;
-    char line[512];
-    uint64_t highest = 0;
-    while (fgets(line, sizeof line, file) != NULL)
-    {
-        if (strstr(line, "[vsyscall]") != NULL)
-            continue; /* a kernel page shown in the list, above the user space */
-        char *dash = strchr(line, '-');
-        if (dash == NULL)
-            continue;
-        uint64_t end = strtoull(dash + 1, NULL, 16);
-        if (end > highest)
-            highest = end;
-    }
-    fclose(file);
-    uint64_t size = 1;
-    while (size != 0 && size < highest)
-        size <<= 1;
-    return size;
-}
-
 /* Only this process can be asked about: the pseudo handle or its own id. */
 static int is_own_process(void *process)
 {
@@ -140,11 +113,6 @@ EXPORT BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *buffer)
     }
     uint64_t total = values[0], available = values[1], commitLimit = values[2], committed = values[3];
 
-    static const char *const ownKeys[] = {"VmSize"};
-    uint64_t vmSize = 0;
-    read_kb_fields("/proc/self/status", ownKeys, &vmSize, 1);
-    uint64_t addressSpace = address_space_size();
-
     buffer->dwMemoryLoad = total == 0 ? 0 : (DWORD)((total - available) * 100u / total);
     buffer->ullTotalPhys = total;
     buffer->ullAvailPhys = available;
@@ -152,29 +120,9 @@ EXPORT BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *buffer)
      * can pass the limit when overcommit allows it; nothing is left then. */
     buffer->ullTotalPageFile = commitLimit;
     buffer->ullAvailPageFile = committed < commitLimit ? commitLimit - committed : 0;
-    buffer->ullTotalVirtual = addressSpace;
-    buffer->ullAvailVirtual = vmSize < addressSpace ? addressSpace - vmSize : 0;
-    buffer->ullAvailExtendedVirtual = 0;
+    /* The virtual address space figures are not read by the mod and stay 0. */
+    buffer->ullTotalVirtual = buffer->ullAvailVirtual = buffer->ullAvailExtendedVirtual = 0;
     return 1;
-}
-
-/* Page faults (minor and major) from /proc/self/stat: fields 10 and 12, after "(comm)". */
-static uint64_t page_faults(void)
-{
-    FILE *file = fopen("/proc/self/stat", "r");
-    if (file == NULL)
-        return 0;
-    char line[1024];
-    uint64_t faults = 0;
-    if (fgets(line, sizeof line, file) != NULL)
-    {
-        char *rest = strrchr(line, ')');
-        unsigned long long minor = 0, major = 0;
-        if (rest != NULL && sscanf(rest + 2, "%*c %*d %*d %*d %*d %*d %*u %llu %*u %llu", &minor, &major) == 2)
-            faults = minor + major;
-    }
-    fclose(file);
-    return faults;
 }
 
 EXPORT BOOL K32GetProcessMemoryInfo(void *process, PROCESS_MEMORY_COUNTERS_EX *counters, DWORD size)
@@ -186,29 +134,21 @@ EXPORT BOOL K32GetProcessMemoryInfo(void *process, PROCESS_MEMORY_COUNTERS_EX *c
         errno = EINVAL;
         return 0;
     }
-    static const char *const keys[] = {"VmRSS", "VmHWM", "VmData"};
-    uint64_t values[3] = {0};
-    if (read_kb_fields("/proc/self/status", keys, values, 3) != 3)
+    static const char *const keys[] = {"VmRSS", "VmData"};
+    uint64_t values[2] = {0};
+    if (read_kb_fields("/proc/self/status", keys, values, 2) != 2)
     {
         errno = ENOENT;
         return 0;
     }
     /* Private bytes are what the process has committed of its own: on Linux its private
-     * writable mappings, VmData. Linux keeps no peak of it, so the peak is the highest seen. */
-    static uint64_t peakPrivate;
-    if (values[2] > peakPrivate)
-        peakPrivate = values[2];
-
+     * writable mappings, VmData. The counters the mod does not read (faults, peaks, pools) stay 0. */
     memset(counters, 0, size < sizeof *counters ? size : sizeof *counters);
     counters->cb = size < sizeof *counters ? size : (DWORD)sizeof *counters;
-    counters->PageFaultCount = (DWORD)page_faults();
     counters->WorkingSetSize = (size_t)values[0];
-    counters->PeakWorkingSetSize = (size_t)values[1];
-    /* Linux has no paged and non-paged kernel pools charged to a process: the quotas stay 0. */
-    counters->PagefileUsage = (size_t)values[2];
-    counters->PeakPagefileUsage = (size_t)peakPrivate;
+    counters->PagefileUsage = (size_t)values[1];
     if (size >= sizeof *counters)
-        counters->PrivateUsage = (size_t)values[2];
+        counters->PrivateUsage = (size_t)values[1];
     return 1;
 }
 
