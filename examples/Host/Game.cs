@@ -37,6 +37,9 @@ public sealed class Game
         new("host.level.museum", "Museum"),
     };
 
+    // The game's own loading screen, streamed before a level when no other is asked for.
+    public readonly LevelCrate LoadingScreen = new("host.level.loading", "Loading Screen");
+
     private readonly List<GameObject> _levelObjects = new();
 
     public Transform Head => Player.Head;
@@ -157,19 +160,25 @@ public sealed class Game
                                       || string.Equals(c.Title, nameOrBarcode, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// A level load as the game plays it, one step a frame: a new streaming session that is loading,
-    /// BoneLib's OnLevelLoading, the loading screen, the level built, the session done, the player
-    /// spawned (OnLevelLoaded).
+    /// A level load as the game plays it, one step a frame: the loading-screen level streamed as a
+    /// session of its own, done once it is on screen, BoneLib's OnLevelLoading, a new streaming session
+    /// for the level that is loading, the level built, the session done, the player spawned (OnLevelLoaded).
     /// </summary>
-    public IEnumerable<float> LoadLevel(LevelCrate level, float loadingScreenSeconds = 1.5f)
+    public IEnumerable<float> LoadLevel(LevelCrate level, LevelCrate? loadScreen = null, float loadingScreenSeconds = 1.5f)
     {
         Console.WriteLine($"[Game] Loading {level.Title}...");
         var info = new LevelInfo(level);
         foreach (var go in _levelObjects) Object.Destroy(go);
         _levelObjects.Clear();
+        SceneStreamer.BeginLoad(loadScreen ?? LoadingScreen);
+        SceneStreamer.FinishLoad();
+        // BoneLib reports the load once the loading screen has been up a moment, as in the game (the
+        // mod looks at the streaming session every 0.1 s).
+        yield return 0.2f;
+
+        Hooking.RaiseLevelLoading(info);
         SceneStreamer.BeginLoad(level);
         GameObject.ActiveSceneName = level.Title;
-        Hooking.RaiseLevelLoading(info);
         yield return loadingScreenSeconds;
 
         Console.WriteLine($"[Game] Streaming {level.Title} in: background loading {Application.backgroundLoadingPriority}, " +

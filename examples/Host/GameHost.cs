@@ -43,21 +43,21 @@ public sealed class GameHost
         _game.SetUp();
         Hooking.RaiseMarrowGameStarted();
         // The level the game starts in is up quickly; a level the player loads has its loading screen.
-        _load = _game.LoadLevel(_game.Levels[0], 0.45f).GetEnumerator();
+        _load = _game.LoadLevel(_game.Levels[0], loadingScreenSeconds: 0.45f).GetEnumerator();
         while (Loading) Frame();
     }
 
     private void OnQuitRequested() => _quit = true;
 
-    private void OnLoadRequested(Il2CppSLZ.Marrow.Warehouse.Barcode barcode)
+    private void OnLoadRequested(Il2CppSLZ.Marrow.Warehouse.Barcode barcode, Il2CppSLZ.Marrow.Warehouse.Barcode? loadLevel)
     {
         var level = _game.FindLevel(barcode.ID);
-        if (level != null) BeginLoad(level);
+        if (level != null) BeginLoad(level, loadLevel == null ? null : _game.FindLevel(loadLevel.ID));
     }
 
-    public void BeginLoad(Il2CppSLZ.Marrow.Warehouse.LevelCrate level)
+    public void BeginLoad(Il2CppSLZ.Marrow.Warehouse.LevelCrate level, Il2CppSLZ.Marrow.Warehouse.LevelCrate? loadScreen = null)
     {
-        _load = _game.LoadLevel(level).GetEnumerator();
+        _load = _game.LoadLevel(level, loadScreen).GetEnumerator();
         _loadStepAt = 0;
     }
 

@@ -33,9 +33,9 @@ namespace Il2CppSLZ.Marrow.SceneStreaming
         // Host control: the levels the game has; Load finds the asked-for level here.
         public static List<LevelCrate> Levels { get; } = new();
 
-        // Host control: raised when the game is asked to load a level; the host plays the load out
-        // with BeginLoad and FinishLoad.
-        public static event Action<Barcode> LoadRequested;
+        // Host control: raised when the game is asked to load a level, with the loading screen to show
+        // first (null: the game's own); the host plays the load out with BeginLoad and FinishLoad.
+        public static event Action<Barcode, Barcode> LoadRequested;
 
         public static void Load(Barcode level, Barcode loadLevel)
         {
@@ -45,7 +45,7 @@ namespace Il2CppSLZ.Marrow.SceneStreaming
                 Console.WriteLine($"[SceneStreamer] no level with barcode '{level?.ID}'");
                 return;
             }
-            LoadRequested?.Invoke(crate.Barcode);
+            LoadRequested?.Invoke(crate.Barcode, loadLevel);
         }
 
         // Host control: the level with this barcode, or null.

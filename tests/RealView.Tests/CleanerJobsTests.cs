@@ -143,7 +143,7 @@ public sealed class CleanerJobsTests
         Assert.Contains("Removed 1 · spares 0 · unloaded 0", rows);
         Assert.Matches(@"Removed Barrel \(\d min unused\)", rows);
 
-        s.Run("load Range");
+        s.Run("load Range", "wait 0.3");
         Assert.Equal((0, 0), (cleaner.Watching, cleaner.PoolCount));
         Assert.Contains("Waiting for a level", s.Run("wait 0.6", "show"));
         Until(s, () => cleaner.LevelScans == 2, 12);

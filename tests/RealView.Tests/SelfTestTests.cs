@@ -9,10 +9,7 @@ public sealed class SelfTestTests
     [Fact]
     public void ArmedByItsFile_TheSelfTestRunsAsACoroutine_WritesItsResult_AndQuitsTheGame()
     {
-        string folder = Directory.CreateTempSubdirectory("realview-").FullName;
-        string dir = Path.Combine(folder, "UserData", "RealView");
-        Directory.CreateDirectory(dir);
-        File.WriteAllLines(Path.Combine(dir, "selftest.txt"), new[] { "boot=0", "mechanics=false", "live=false", "quit=true" });
+        string dir = Arm(out string folder, "boot=0", "mechanics=false", "live=false", "quit=true");
 
         using var s = new HostSession(folder);
         var clock = Stopwatch.StartNew();
@@ -26,5 +23,30 @@ public sealed class SelfTestTests
         Assert.EndsWith("RESULT passed 0, failed 0", lines[^2]);
         Assert.EndsWith("quitting", lines[^1]);
         Assert.Contains("[RealView] [SelfTest] RESULT passed 0, failed 0", s.Output);
+    }
+
+    // The game streams the loading screen as a level of its own before the asked-for level.
+    [Fact]
+    public void SecondLevel_ItsLoadingScreenCountsAsALoad_AndTheLevelIsScanned()
+    {
+        string dir = Arm(out string folder, "boot=1", "mechanics=false", "live=false", "level2=host.level.museum", "quit=true");
+
+        using var s = new HostSession(folder);
+        s.Run("wait 60");
+
+        var lines = File.ReadAllLines(Path.Combine(dir, "selftest-result.txt"));
+        Assert.Contains(lines, l => l.Contains("PASS the next level's loading screen is noticed :: stream Loading Screen"));
+        Assert.Contains(lines, l => l.Contains("PASS the second level loaded :: stream Museum"));
+        Assert.EndsWith("RESULT passed 4, failed 0", lines[^2]);
+    }
+
+    // A fresh game folder whose selftest.txt holds these lines; returns its UserData/RealView.
+    private static string Arm(out string folder, params string[] lines)
+    {
+        folder = Directory.CreateTempSubdirectory("realview-").FullName;
+        string dir = Path.Combine(folder, "UserData", "RealView");
+        Directory.CreateDirectory(dir);
+        File.WriteAllLines(Path.Combine(dir, "selftest.txt"), lines);
+        return dir;
     }
 }

@@ -42,7 +42,7 @@ public sealed class SmoothnessJobsTests
         // The level's data grows the heap while it loads: the planner collects, the load gets the
         // loading budget, the loading screen gets its cleanup, and play gets the gameplay budget.
         var levelData = new byte[96 << 20];
-        s.Run("load Range");
+        s.Run("load Range", "wait 0.3");
         Assert.Equal(UnityEngine.ThreadPriority.High, Application.backgroundLoadingPriority);
         Assert.Equal(8, QualitySettings.asyncUploadTimeSlice);
         string load = s.Run("wait 2.5");

@@ -76,7 +76,7 @@ public sealed class ToolsJobsTests
                  {
                      "RealView 1.3.0 diagnostics\nMode Auto (", "\nEngine: URP render scale", "\nApplied: v1;", "\nGame settings: v1;",
                      "\nRefresh 90 Hz", "\nGC: Scheduled (384 MB budget), manual collections", "\nMemory ", "\nBONELAB ",
-                     "\nSmart Cleaner on", "\nLevel loads seen 1", "\nSharpen ", "\nShadows & Reflections: ", "\nLast session: ",
+                     "\nSmart Cleaner on", "\nLevel loads seen 2", "\nSharpen ", "\nShadows & Reflections: ", "\nLast session: ",
                      "\nLoading priority BelowNormal, upload 2 ms / 128 MB", "\nLog handler active", "\nBroken scripts: 0 found",
                  })
             Assert.Contains(line, silent);
