@@ -130,7 +130,7 @@ public sealed class AutoGovernor
         }
 
         _stableSeconds += _cfg.WindowSeconds;
-        if (_tier >= _cfg.MaxTier || CpuLimited)
+        if (_tier >= Math.Min(_cfg.MaxTier, _tierCount - 1) || CpuLimited)
         {
             return None();
         }

@@ -47,6 +47,15 @@ public class AutoGovernorTests
     }
 
     [Fact]
+    public void AtTheTopOfAShorterLadderThanMaxTier_AComfortableSceneStaysThere()
+    {
+        var g = new AutoGovernor(new GovernorConfig(), 2, tierCount: 3);
+        float now = 0f;
+        for (int i = 0; i < 30; i++) Assert.False(Feed(g, ref now, 0f).Changed);
+        Assert.Equal(2, g.Tier);
+    }
+
+    [Fact]
     public void TwoStepsThatDoNotHelp_GoBackToTheStart_AndHoldAsCpuLimited()
     {
         var g = new AutoGovernor(new GovernorConfig(), 5);
