@@ -78,5 +78,10 @@ internal sealed class HostSession : IDisposable
         SceneStreamer.Levels.Clear();
         SceneStreamer.Session = null;
         UnityEngine.Object.DestroyAll();
+        // The self-test runs once a game, so its file's keys and its counts live in statics.
+        var statics = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        ((Dictionary<string, string>)typeof(RealView.Game.SelfTest).GetField("Config", statics)!.GetValue(null)!).Clear();
+        typeof(RealView.Game.SelfTest).GetField("_passed", statics)!.SetValue(null, 0);
+        typeof(RealView.Game.SelfTest).GetField("_failed", statics)!.SetValue(null, 0);
     }
 }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using RealView.Core;
+using RealView.Settings;
 using Xunit;
 
 namespace RealView.Tests;
@@ -38,6 +40,40 @@ public sealed class SelfTestTests
         Assert.Contains(lines, l => l.Contains("PASS the next level's loading screen is noticed :: stream Loading Screen"));
         Assert.Contains(lines, l => l.Contains("PASS the second level loaded :: stream Museum"));
         Assert.EndsWith("RESULT passed 4, failed 0", lines[^2]);
+    }
+
+    // The level asked for in the file is waited for from the moment it starts loading.
+    [Fact]
+    public void FirstLevel_PassesAsLoadedOnlyOnceTheLevelIsIn()
+    {
+        Arm(out string folder, "boot=1", "level=host.level.range", "mechanics=false", "live=false", "quit=true");
+
+        using var s = new HostSession(folder);
+        s.Run("wait 40");
+
+        int loaded = s.Output.IndexOf("[Game] Range loaded.");
+        Assert.InRange(loaded, 0, s.Output.IndexOf("PASS level loaded"));
+        Assert.Contains("RESULT passed 1, failed 0", s.Output);
+    }
+
+    // A second level still loading when its time is up: the player's own settings are put back all the same.
+    [Fact]
+    public void SecondLevelStillLoadingAtItsTimeout_ThePlayersSettingsArePutBack()
+    {
+        Arm(out string folder, "boot=1", "realism=true", "mechanics=false", "live=false",
+            "level2=host.level.museum", "leveltimeout=0", "quit=true");
+
+        using var s = new HostSession(folder);
+        for (int i = 0; i < 20000 && !s.Output.Contains("FAIL the second level loaded"); i++) s.Host.Frame();
+        // The level's own streaming then stalls past the wait for the cleaner's scan.
+        s.Run("wait 0.3");
+        s.Host.FrameCostMs = 41000;
+        s.Host.Frame();
+        s.Host.FrameCostMs = 1000.0 / 90.0;
+        s.Run("wait 30");
+
+        Assert.Contains("RESULT passed", s.Output);
+        Assert.Equal((QualityMode.Auto, false, Extra.Off), (Prefs.Mode.Value, Prefs.SharpShadows.Value, Prefs.AmbientShadows.Value));
     }
 
     // A fresh game folder whose selftest.txt holds these lines; returns its UserData/RealView.

@@ -94,6 +94,8 @@ internal static class SelfTest
         {
             Out("asking the game to load " + level);
             Step("load level", () => SceneStreamer.Load(new Barcode(level), null));
+            until = Clock.Now + 15f;
+            while (!engine.Smooth.Loading && Clock.Now < until) yield return null;
             until = Clock.Now + float.Parse(Get("leveltimeout", "180"));
             while (engine.Smooth.Loading && Clock.Now < until) yield return null;
             Check("level loaded", !engine.Smooth.Loading);
@@ -150,13 +152,14 @@ internal static class SelfTest
                 Out("realism: before the level change: " + ExtrasState());
             }
             foreach (var part in NextLevel(engine, Get("level2", ""))) yield return part;
-            if (carry && !engine.Smooth.Loading)
+            bool arrived = !engine.Smooth.Loading;
+            if (carry)
             {
                 float settle = Clock.Now + 8f;
                 while (Clock.Now < settle) yield return null;
                 string state = "";
                 Step("extras after the level change", () => state = ExtrasState());
-                Check("realism: every extra is still on in the next level",
+                if (arrived) Check("realism: every extra is still on in the next level",
                     state.StartsWith("shadow 4096/50 ssr True ao True strength 1.20", StringComparison.Ordinal),
                     state + " :: " + engine.Graphics.Describe());
                 // Put the player's own settings back for the gfx probe after it.
@@ -443,7 +446,7 @@ internal static class SelfTest
             {
                 asset.upscalingFilter = UpscalingFilterSelection.FSR;
                 asset.fsrOverrideSharpness = true;
-                asset.fsrSharpness = float.Parse(Get("fsrsharpness", "0.92"));
+                asset.fsrSharpness = float.Parse(Get("fsrsharpness", "0.92"), System.Globalization.CultureInfo.InvariantCulture);
             });
             for (int i = 0; i < 30; i++) yield return null;
             Step("fsr on shot", () => ScreenCapture.CaptureScreenshot(Path.Combine(dir, "fsr-on.png")));
@@ -874,7 +877,7 @@ internal static class SelfTest
         float scaleWas = asset.renderScale;
         QualitySettings.vSyncCount = 0;
         Application.targetFrameRate = -1;
-        asset.renderScale = float.Parse(Get("gfxscale", "2.0"));
+        asset.renderScale = float.Parse(Get("gfxscale", "2.0"), System.Globalization.CultureInfo.InvariantCulture);
         Out($"{tag} gfx: screen {Screen.width}x{Screen.height}, render scale {asset.renderScale:0.00}, msaa {asset.msaaSampleCount}, vsync was {vsyncWas}, target was {capWas}");
 
         var hidden = new List<Renderer>();
