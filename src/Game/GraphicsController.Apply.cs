@@ -321,7 +321,7 @@ internal sealed partial class GraphicsController
 
     /// <summary>
     /// Applies the fine tuning (ambient shadow strength, shadow distance) on top of the profile,
-    /// and takes it back out the moment it is handed back or zeroed. The game may overwrite it,
+    /// and takes it back out the moment it is handed back, zeroed or lowered. The game may overwrite it,
     /// so <see cref="Update"/> re-asserts it every <see cref="TuneCheckSeconds"/>.
     /// </summary>
     private void ApplyTuning()
@@ -339,7 +339,7 @@ internal sealed partial class GraphicsController
             if (had.AoIntensity > 0 && want.AoIntensity <= 0) RestoreAo();
             // Shadow distance, put back only where we raised it and the game's value has not
             // moved since.
-            if (had.ShadowDistance > 0 && want.ShadowDistance <= 0)
+            if (had.ShadowDistance > 0 && want.ShadowDistance < had.ShadowDistance)
             {
                 foreach (var (raised, game, ours) in _shadowRaised.Values)
                     if (raised != null && Math.Abs(raised.shadowDistance - ours) < 0.5f)
