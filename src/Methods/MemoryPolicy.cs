@@ -168,7 +168,8 @@ public sealed class MemoryPolicy
     MemoryLevel ClearedLevel(MemorySample s)
     {
         float r = s.CommitRatio;
-        if (r >= CriticalClearCommit || s.AvailablePhysicalMb < CriticalClearAvailableMb) return MemoryLevel.Critical;
-        return r >= LowClearCommit || s.AvailablePhysicalMb < LowClearAvailableMb ? MemoryLevel.Low : MemoryLevel.Ok;
+        long available = s.TotalPhysicalMb > 0 ? s.AvailablePhysicalMb : long.MaxValue;
+        if (r >= CriticalClearCommit || available < CriticalClearAvailableMb) return MemoryLevel.Critical;
+        return r >= LowClearCommit || available < LowClearAvailableMb ? MemoryLevel.Low : MemoryLevel.Ok;
     }
 }
