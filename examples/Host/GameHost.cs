@@ -249,7 +249,7 @@ public sealed class GameHost
         {
             case IntElement i: i.Choose(int.Parse(value, inv)); Console.WriteLine($"  {Plain(i.ElementName)}: {i.Value}"); break;
             case FloatElement f: f.Choose(float.Parse(value, inv)); Console.WriteLine($"  {Plain(f.ElementName)}: {f.Value.ToString(inv)}"); break;
-            case BoolElement b: b.Choose(value is "on" or "true" or "yes" or "On"); Console.WriteLine($"  {Plain(b.ElementName)}: {(b.Value ? "On" : "Off")}"); break;
+            case BoolElement b: b.Choose(value.ToLowerInvariant() is "on" or "true" or "yes"); Console.WriteLine($"  {Plain(b.ElementName)}: {(b.Value ? "On" : "Off")}"); break;
             case EnumElement e: e.Choose(value); Console.WriteLine($"  {Plain(e.ElementName)}: {e.Value}"); break;
             default: Console.WriteLine($"No value element '{name}' here."); break;
         }
@@ -299,7 +299,7 @@ public sealed class GameHost
             .Where(p => Same(p.gameObject.name, item))
             .OrderBy(p => (p.transform.position - hand.transform.position).sqrMagnitude)
             .FirstOrDefault();
-        hand.m_CurrentAttachedGO = held?.gameObject;
+        if (held != null) hand.m_CurrentAttachedGO = held.gameObject;
         Console.WriteLine(held == null ? $"[Game] No '{item}' to hold." : $"[Game] Holding {held.gameObject.name}.");
     }
 
