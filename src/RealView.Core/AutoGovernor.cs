@@ -6,7 +6,7 @@ namespace RealView.Core;
 public sealed class AutoGovernor
 {
     private readonly GovernorConfig _cfg;
-    private readonly Func<int, string> _name;
+    private readonly Func<int, string> _tierName;
     private readonly int _tierCount;
     private readonly Dictionary<int, float> _backoff = new();
 
@@ -34,7 +34,7 @@ public sealed class AutoGovernor
     public AutoGovernor(GovernorConfig cfg, int startTier, Func<int, string>? names = null, int tierCount = -1)
     {
         _cfg = cfg ?? throw new ArgumentNullException(nameof(cfg));
-        _name = names ?? TierTable.Name;
+        _tierName = names ?? TierTable.Name;
         // Bounds come from the caller's ladder.
         _tierCount = tierCount > 0 ? tierCount : TierTable.Count;
         _tier = Clamp(startTier);
@@ -148,7 +148,7 @@ public sealed class AutoGovernor
         _tier++;
         Enter(GovernorPhase.ProbingUp, now);
         _stableSeconds = 0f;
-        return Changed(GovernorAction.StepUp, "Headroom: trying " + _name(_tier));
+        return Changed(GovernorAction.StepUp, "Headroom: trying " + _tierName(_tier));
     }
 
     private GovernorDecision UpdateProbe(float now, WindowSample sample)
@@ -163,7 +163,7 @@ public sealed class AutoGovernor
             _tier = _probeFromTier;
             Enter(GovernorPhase.Stable, now);
             _stableSeconds = 0f;
-            return Changed(GovernorAction.Revert, _name(failed) + " was too heavy");
+            return Changed(GovernorAction.Revert, _tierName(failed) + " was too heavy");
         }
 
         if (now - _phaseStart >= _cfg.ProbeSeconds)
@@ -171,7 +171,7 @@ public sealed class AutoGovernor
             _backoff.Remove(_tier);
             _phase = GovernorPhase.Stable;
             _stableSeconds = 0f;
-            LastReason = "Holding " + _name(_tier);
+            LastReason = "Holding " + _tierName(_tier);
         }
         return None();
     }
@@ -241,7 +241,7 @@ public sealed class AutoGovernor
         _tier--;
         _badWindows = 0;
         Enter(GovernorPhase.CheckingDown, now);
-        return Changed(GovernorAction.StepDown, reason + ": " + _name(_tier));
+        return Changed(GovernorAction.StepDown, reason + ": " + _tierName(_tier));
     }
 
     private void Enter(GovernorPhase phase, float now)

@@ -125,21 +125,21 @@ public sealed record GraphicsProfile
     /// </summary>
     public string Serialize()
     {
-        var cns = CultureInfo.InvariantCulture;
+        var invariant = CultureInfo.InvariantCulture;
         return string.Join(";",
             "v1",
-            RenderScalePercent.ToString(cns),
-            Msaa.ToString(cns),
-            ((int)Smaa).ToString(cns),
-            ((int)Shadows).ToString(cns),
-            ShadowCascades.ToString(cns),
-            ((int)Hbao).ToString(cns),
-            ((int)Ssr).ToString(cns),
-            ((int)Volumetrics).ToString(cns),
-            ((int)Bloom).ToString(cns),
-            LodBiasPercent.ToString(cns),
-            ((int)Foveation).ToString(cns),
-            TextureSharpness.ToString("0.###", cns),
+            RenderScalePercent.ToString(invariant),
+            Msaa.ToString(invariant),
+            ((int)Smaa).ToString(invariant),
+            ((int)Shadows).ToString(invariant),
+            ShadowCascades.ToString(invariant),
+            ((int)Hbao).ToString(invariant),
+            ((int)Ssr).ToString(invariant),
+            ((int)Volumetrics).ToString(invariant),
+            ((int)Bloom).ToString(invariant),
+            LodBiasPercent.ToString(invariant),
+            ((int)Foveation).ToString(invariant),
+            TextureSharpness.ToString("0.###", invariant),
             Anisotropic16x ? "1" : "0");
     }
 
@@ -154,26 +154,26 @@ public sealed record GraphicsProfile
     {
         profile = null;
         if (string.IsNullOrWhiteSpace(text)) return false;
-        var f = text.Split(';');
-        if (f.Length != 14 || f[0] != "v1") return false;
-        var cns = CultureInfo.InvariantCulture;
+        var parts = text.Split(';');
+        if (parts.Length != 14 || parts[0] != "v1") return false;
+        var invariant = CultureInfo.InvariantCulture;
         try
         {
             profile = new GraphicsProfile
             {
-                RenderScalePercent = int.Parse(f[1], cns),
-                Msaa = int.Parse(f[2], cns),
-                Smaa = (Level)int.Parse(f[3], cns),
-                Shadows = (Level)int.Parse(f[4], cns),
-                ShadowCascades = int.Parse(f[5], cns),
-                Hbao = (Level)int.Parse(f[6], cns),
-                Ssr = (Level)int.Parse(f[7], cns),
-                Volumetrics = (Level)int.Parse(f[8], cns),
-                Bloom = (Level)int.Parse(f[9], cns),
-                LodBiasPercent = int.Parse(f[10], cns),
-                Foveation = (Foveation)int.Parse(f[11], cns),
-                TextureSharpness = float.Parse(f[12], cns),
-                Anisotropic16x = f[13] == "1",
+                RenderScalePercent = int.Parse(parts[1], invariant),
+                Msaa = int.Parse(parts[2], invariant),
+                Smaa = (Level)int.Parse(parts[3], invariant),
+                Shadows = (Level)int.Parse(parts[4], invariant),
+                ShadowCascades = int.Parse(parts[5], invariant),
+                Hbao = (Level)int.Parse(parts[6], invariant),
+                Ssr = (Level)int.Parse(parts[7], invariant),
+                Volumetrics = (Level)int.Parse(parts[8], invariant),
+                Bloom = (Level)int.Parse(parts[9], invariant),
+                LodBiasPercent = int.Parse(parts[10], invariant),
+                Foveation = (Foveation)int.Parse(parts[11], invariant),
+                TextureSharpness = float.Parse(parts[12], invariant),
+                Anisotropic16x = parts[13] == "1",
             }.Sanitized();
             return true;
         }

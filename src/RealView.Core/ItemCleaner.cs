@@ -46,7 +46,7 @@ public sealed class CleanerSettings
     /// Junk gets a quarter. The floors still hold.
     public float LimitSeconds(bool junk, bool far = false)
     {
-        var limit = Math.Max(MinMinutes, Math.Min(MaxMinutes, IdleMinutes)) * JunkFloorSeconds * PressureFactor;
+        var limit = Math.Max(MinMinutes, Math.Min(MaxMinutes, IdleMinutes)) * 60f * PressureFactor;
         if (far && FarSooner)
         {
             limit *= 0.5f;

@@ -1,5 +1,4 @@
 using System.Text;
-using RealView.Core;
 
 namespace RealView.Core;
 

@@ -45,13 +45,13 @@ public sealed record SessionMarker
             values[line.Substring(0, equals)] = line.Substring(equals + 1);
         }
         if (!values.TryGetValue("state", out string? state)) return null;
-        values.TryGetValue("memory", out string? memoryText);
+        values.TryGetValue("memory", out string? memory);
         return new SessionMarker
         {
             State = state,
             Started = Get(values, "started"),
             Seen = Get(values, "seen"),
-            Memory = System.Enum.TryParse(memoryText, out MemoryLevel level) ? level : MemoryLevel.Ok,
+            Memory = System.Enum.TryParse(memory, out MemoryLevel level) ? level : MemoryLevel.Ok,
             MemoryText = Get(values, "memory_text"),
             TopApps = Get(values, "top_apps"),
         };
