@@ -106,11 +106,3 @@ namespace Il2CppInterop.Runtime.Injection
             => Registered.TryGetValue(type, out var interfaces) && Array.IndexOf(interfaces, iface) >= 0;
     }
 }
-
-namespace Il2CppInterop.Runtime.Runtime
-{
-    // Performance.cs imports this namespace without calling anything in it; a namespace needs a type to exist.
-    internal static class RuntimeNamespace
-    {
-    }
-}

@@ -457,10 +457,10 @@ namespace RealView.Game
 
             // Memory pressure counts only with the memory guard on and a reading taken; a clean now
             // counts as critical.
-            MemoryLevel thrash = Prefs.MemoryGuard.Value && memory != null && memory.HasSample
+            MemoryLevel pressure = Prefs.MemoryGuard.Value && memory != null && memory.HasSample
                                ? memory.Level : MemoryLevel.Ok;
 
-            _settings.Pressure = now < _boostUntil ? MemoryLevel.Critical : thrash;
+            _settings.Pressure = now < _boostUntil ? MemoryLevel.Critical : pressure;
         }
 
         void ReadPlayer()
@@ -533,9 +533,9 @@ namespace RealView.Game
         {
             if (slots == null) return;
 
-            for (int i = slots.Length, n = 0; n < i; n++)
+            for (int i = 0, n = slots.Length; i < n; i++)
             {
-                SlotContainer slot = slots[n];
+                SlotContainer slot = slots[i];
                 if (slot == null) continue;
 
                 InventorySlotReceiver receiver = slot.inventorySlotReceiver;
@@ -577,21 +577,21 @@ namespace RealView.Game
             // start, a few times at most.
             if (_curPool != null && _curSpawned != null)
             {
-                int se = _curSpawned.Count;
+                int spawnedCount = _curSpawned.Count;
                 if (_itemIndex > 0 && _lastVisited != 0 && _poolRestarts < MaxPoolRestarts)
                 {
-                    Poolee last = _itemIndex - 1 < se ? _curSpawned[_itemIndex - 1] : null;
+                    Poolee last = _itemIndex - 1 < spawnedCount ? _curSpawned[_itemIndex - 1] : null;
                     if (last == null || last.GetInstanceID() != _lastVisited)
                     {
                         _itemIndex = 0;
                         _lastVisited = 0;
                         _poolRestarts++;
-                        se = _curSpawned.Count;
-                        _curSpawnedCount = se;
+                        spawnedCount = _curSpawned.Count;
+                        _curSpawnedCount = spawnedCount;
                     }
                 }
 
-                _curSpawnedCount = Math.Min(_curSpawnedCount, se);
+                _curSpawnedCount = Math.Min(_curSpawnedCount, spawnedCount);
             }
 
             // Never let a stale count run past the list.
@@ -1057,12 +1057,12 @@ namespace RealView.Game
         // Destroys one spare copy, the last, so that freeing many is spread over several frames.
         internal static bool TrimOne(Pool pool)
         {
-            var list = pool._despawned;
-            int n = Count(list);
+            var despawned = pool._despawned;
+            int n = Count(despawned);
             if (n == 0) return false;
 
-            Poolee poolee = list[n - 1];
-            list.RemoveAt(n - 1);
+            Poolee poolee = despawned[n - 1];
+            despawned.RemoveAt(n - 1);
 
             if ((object)poolee == null) return true;
 

@@ -135,7 +135,6 @@ namespace RealView.Game
                 });
 
                 _hasPos = false;   // first placement snaps rather than gliding in from the last position
-                return;
             }) && _text != null;
         }
 
@@ -143,23 +142,23 @@ namespace RealView.Game
         // TMP_FontAsset. Nothing found -> null, and the label keeps its own font.
         private static TMP_FontAsset FindFont()
         {
-            TMP_FontAsset fallback = null;
+            TMP_FontAsset font = null;
 
-            Log.Soft("HUD font", () => { fallback = TMP_Settings.defaultFontAsset; });
-            if (fallback != null) return fallback;
+            Log.Soft("HUD font", () => { font = TMP_Settings.defaultFontAsset; });
+            if (font != null) return font;
 
             Log.Soft("HUD font search", () =>
             {
                 Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<UnityEngine.Object> all =
                     Resources.FindObjectsOfTypeAll(Il2CppType.Of<TMP_FontAsset>());
-                for (int i = 0; i < all.Length && fallback == null; i++)
+                for (int i = 0; i < all.Length && font == null; i++)
                 {
                     TMP_FontAsset candidate = all[i]?.TryCast<TMP_FontAsset>();
-                    if (candidate != null) fallback = candidate;
+                    if (candidate != null) font = candidate;
                 }
             });
 
-            return fallback;
+            return font;
         }
     }
 }

@@ -205,8 +205,8 @@ internal static class LagFinder
     private static void Postfix(Probe __state)
     {
         if (__state.Id < 0 || _stack == null) return;
-        long excess = _stack.Pop(__state.Token, Stopwatch.GetTimestamp());
-        Ledger.Add(__state.Id, excess, GC.GetAllocatedBytesForCurrentThread() - __state.Alloc);
+        long exclusiveTicks = _stack.Pop(__state.Token, Stopwatch.GetTimestamp());
+        Ledger.Add(__state.Id, exclusiveTicks, GC.GetAllocatedBytesForCurrentThread() - __state.Alloc);
     }
 
     /// <summary>
@@ -343,7 +343,7 @@ internal static class LagFinder
 
     private static bool _logHooked;
 
-    private static void OnModMsg(ColorARGB a, ColorARGB b, string section, string text) => OnModLine(section, text);
+    private static void OnModMsg(ColorARGB nameColor, ColorARGB textColor, string section, string text) => OnModLine(section, text);
 
     private static void OnModLine(string section, string text)
     {

@@ -65,7 +65,7 @@ namespace RealView.Game
 
         /// <summary>BONELAB's own footprint, for the overlay and for the leak trend.</summary>
         public MemoryTrend Game { get; } = new MemoryTrend(1800f);
-        float _nextTrendLog = 600f;
+        float _nextTrendLog = TrendLogSeconds;
 
         /// <summary>(message, critical)</summary>
         public event Action<string, bool> Alert;
@@ -164,16 +164,16 @@ namespace RealView.Game
 
         void SampleGame(float now)
         {
-            _nextTrend = now + 30f;
-            if (!Win32.TryGetProcessMemory(out var private_, out var workingSet)) return;
-            Game.Add(now, private_);
+            _nextTrend = now + TrendSampleSeconds;
+            if (!Win32.TryGetProcessMemory(out var privateMb, out var workingSet)) return;
+            Game.Add(now, privateMb);
             GameWorkingSetMb = workingSet;
 
             // A straight climb over a long session reads as a leak. 30 s is too much
             // noise in the log, but a summary every 10 min is only a few lines per hour.
             if (now >= _nextTrendLog)
             {
-                _nextTrendLog = now + 600f;
+                _nextTrendLog = now + TrendLogSeconds;
                 Log.Msg(FormattableString.Invariant($"{GameStatus} (started at {Game.StartMb / 1024:0.0} GB, {workingSet / 1024f:0.0} GB in RAM now)."));
             }
         }

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using BoneLib;
 using HarmonyLib;
-using Il2CppInterop.Runtime.Runtime;
 using Il2CppSLZ.Marrow;
 using MelonLoader;
 using RealView.Core;
@@ -71,13 +70,13 @@ internal sealed class PerfMonitor
         bool unityGc = false, dotNetGc = false;
         Log.Soft("GC watch", () =>
         {
-            int c = Il2CppSystem.GC.CollectionCount(0);
-            if (_lastUnityGc >= 0 && c != _lastUnityGc) { unityGc = true; UnityGcCount++; }
-            _lastUnityGc = c;
+            int unityCollections = Il2CppSystem.GC.CollectionCount(0);
+            if (_lastUnityGc >= 0 && unityCollections != _lastUnityGc) { unityGc = true; UnityGcCount++; }
+            _lastUnityGc = unityCollections;
         });
-        int g = System.GC.CollectionCount(1);
-        if (_lastNetGc >= 0 && g != _lastNetGc) { dotNetGc = true; NetGcCount++; }
-        _lastNetGc = g;
+        int netCollections = System.GC.CollectionCount(1);
+        if (_lastNetGc >= 0 && netCollections != _lastNetGc) { dotNetGc = true; NetGcCount++; }
+        _lastNetGc = netCollections;
 
         FrameFacts facts = new()
         {
@@ -129,11 +128,11 @@ internal sealed class PerfMonitor
             if (_display == null || !_display.running)
             {
                 _display = null;
-                var list = new Il2CppSystem.Collections.Generic.List<XRDisplaySubsystem>();
-                SubsystemManager.GetInstances(list);
-                for (int i = 0; i < list.Count; i++)
+                var displays = new Il2CppSystem.Collections.Generic.List<XRDisplaySubsystem>();
+                SubsystemManager.GetInstances(displays);
+                for (int i = 0; i < displays.Count; i++)
                 {
-                    if (list[i] != null && list[i].running) { _display = list[i]; break; }
+                    if (displays[i] != null && displays[i].running) { _display = displays[i]; break; }
                 }
             }
             if (_display == null) return;

@@ -218,14 +218,11 @@ namespace RealView.Game
             Log.Soft("Trim mod heap", () =>
             {
                 var t0 = Stopwatch.StartNew();
-                long before, after;
-                var info = GC.GetGCMemoryInfo();
-                before = info.TotalCommittedBytes;
+                long before = GC.GetGCMemoryInfo().TotalCommittedBytes;
 
                 GC.Collect(2, GCCollectionMode.Forced, blocking: true, compacting: true);
 
-                info = GC.GetGCMemoryInfo();
-                after = info.TotalCommittedBytes;
+                long after = GC.GetGCMemoryInfo().TotalCommittedBytes;
                 Log.Msg($"Memory almost gone: compacted the mods' .NET heap, {before / MB} MB -> {after / MB} MB committed in {t0.Elapsed.TotalMilliseconds:0} ms");
             });
         }
@@ -248,7 +245,7 @@ namespace RealView.Game
         {
             if (on)
             {
-                var normal = _origPriority == 0 ? (uint)Win32.NormalPriority : _origPriority;
+                var normal = _origPriority == 0 ? Win32.NormalPriority : _origPriority;
                 // Under memory pressure: on, but at the priority the game started with. While
                 // memory is almost gone, the game's own threads need every cycle they can get
                 // for garbage collection to keep up.
@@ -260,7 +257,7 @@ namespace RealView.Game
             }
             else if (_cpuApplied)
             {
-                Win32.SetPriority(_origPriority == 0 ? (uint)Win32.NormalPriority : _origPriority);
+                Win32.SetPriority(_origPriority == 0 ? Win32.NormalPriority : _origPriority);
                 Win32.SetPowerThrottling(true);
                 if (_timerApplied) Win32.EndTimerPeriod();
                 _timerApplied = false;
@@ -348,7 +345,7 @@ namespace RealView.Game
             // Memory pressure overrides this too: bigger upload buffers mean more memory.
             if (on && !_memoryPressure)
             {
-                // A bigger upload buffer (128 MB Balanced, 256 MB Max), so uploads during play
+                // A bigger upload buffer (128 MB Smooth, 256 MB Max), so uploads during play
                 // do not stall.
                 QualitySettings.asyncUploadBufferSize = Math.Max(_origUploadBuffer, max ? 256 : 128);
                 QualitySettings.asyncUploadPersistentBuffer = true;
