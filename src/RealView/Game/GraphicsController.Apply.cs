@@ -259,25 +259,25 @@ internal sealed partial class GraphicsController
         return basis;
     }
 
-    private static GraphicsProfile WithGameFields(GraphicsProfile b, GraphicsProfile? game, IEnumerable<string> fields)
+    private static GraphicsProfile WithGameFields(GraphicsProfile basis, GraphicsProfile? game, IEnumerable<string> fields)
     {
-        if (game == null) return b;
+        if (game == null) return basis;
         foreach (var f in fields)
             switch (f)
             {
-                case nameof(GraphicsProfile.RenderScalePercent): b = b with { RenderScalePercent = game.RenderScalePercent }; break;
-                case nameof(GraphicsProfile.Msaa): b = b with { Msaa = game.Msaa }; break;
-                case nameof(GraphicsProfile.Smaa): b = b with { Smaa = game.Smaa }; break;
-                case nameof(GraphicsProfile.Shadows): b = b with { Shadows = game.Shadows }; break;
-                case nameof(GraphicsProfile.ShadowCascades): b = b with { ShadowCascades = game.ShadowCascades }; break;
-                case nameof(GraphicsProfile.Hbao): b = b with { Hbao = game.Hbao }; break;
-                case nameof(GraphicsProfile.Ssr): b = b with { Ssr = game.Ssr }; break;
-                case nameof(GraphicsProfile.Volumetrics): b = b with { Volumetrics = game.Volumetrics }; break;
-                case nameof(GraphicsProfile.Bloom): b = b with { Bloom = game.Bloom }; break;
-                case nameof(GraphicsProfile.LodBiasPercent): b = b with { LodBiasPercent = game.LodBiasPercent }; break;
-                case nameof(GraphicsProfile.Foveation): b = b with { Foveation = game.Foveation }; break;
+                case nameof(GraphicsProfile.RenderScalePercent): basis = basis with { RenderScalePercent = game.RenderScalePercent }; break;
+                case nameof(GraphicsProfile.Msaa): basis = basis with { Msaa = game.Msaa }; break;
+                case nameof(GraphicsProfile.Smaa): basis = basis with { Smaa = game.Smaa }; break;
+                case nameof(GraphicsProfile.Shadows): basis = basis with { Shadows = game.Shadows }; break;
+                case nameof(GraphicsProfile.ShadowCascades): basis = basis with { ShadowCascades = game.ShadowCascades }; break;
+                case nameof(GraphicsProfile.Hbao): basis = basis with { Hbao = game.Hbao }; break;
+                case nameof(GraphicsProfile.Ssr): basis = basis with { Ssr = game.Ssr }; break;
+                case nameof(GraphicsProfile.Volumetrics): basis = basis with { Volumetrics = game.Volumetrics }; break;
+                case nameof(GraphicsProfile.Bloom): basis = basis with { Bloom = game.Bloom }; break;
+                case nameof(GraphicsProfile.LodBiasPercent): basis = basis with { LodBiasPercent = game.LodBiasPercent }; break;
+                case nameof(GraphicsProfile.Foveation): basis = basis with { Foveation = game.Foveation }; break;
             }
-        return b;
+        return basis;
     }
 
     private void ApplyFrom(GraphicsProfile? profile, GraphicsProfile? current, bool includeTextures = true)

@@ -113,12 +113,11 @@ internal sealed partial class GraphicsController
         catch (Exception e)
         {
             if (field != null) _failed.Add(field);                      // retried for as long as the game refuses
-            var key = "gfx-" + what;
-            Log.WarnOnce(key, $"Could not set {what} yet ({e.GetType().Name}: {e.Message}){(field != null ? "; trying again shortly" : "")}.");
+            Log.WarnOnce("gfx-" + what, $"Could not set {what} yet ({e.GetType().Name}: {e.Message}){(field != null ? "; trying again shortly" : "")}.");
         }
     }
 
-    private static SettingLevel ToGame(Level level) => (SettingLevel)(sbyte)level;
+    private static SettingLevel ToGame(Level level) => level;
 
     private static FoveatedPresets ToGame(Foveation f) => f switch
     {

@@ -70,18 +70,18 @@ namespace RealView.Game
             Log.Try("Look", () =>
             {
                 EnsureVolume();
-                var v = ValuesFor(preset);
+                var look = ValuesFor(preset);
                 _volume.weight = Mathf.Clamp01(Prefs.LookStrength.Value);
 
-                Set(_color.postExposure, Mathf.Clamp(v.Exposure, -2f, 2f));
-                Set(_color.contrast, Mathf.Clamp(v.Contrast, -100f, 100f));
-                Set(_color.saturation, Mathf.Clamp(v.Saturation, -100f, 100f));
-                Set(_white.temperature, Mathf.Clamp(v.Temperature, -100f, 100f));
-                Set(_white.tint, Mathf.Clamp(v.Tint, -100f, 100f));
-                Set(_vignette.intensity, Mathf.Clamp(v.Vignette, 0f, 1f));
-                _vignette.active = v.Vignette > 0.001f;
+                Set(_color.postExposure, Mathf.Clamp(look.Exposure, -2f, 2f));
+                Set(_color.contrast, Mathf.Clamp(look.Contrast, -100f, 100f));
+                Set(_color.saturation, Mathf.Clamp(look.Saturation, -100f, 100f));
+                Set(_white.temperature, Mathf.Clamp(look.Temperature, -100f, 100f));
+                Set(_white.tint, Mathf.Clamp(look.Tint, -100f, 100f));
+                Set(_vignette.intensity, Mathf.Clamp(look.Vignette, 0f, 1f));
+                _vignette.active = look.Vignette > 0.001f;
 
-                if (v.Tonemap == Tonemapper.Keep)
+                if (look.Tonemap == Tonemapper.Keep)
                 {
                     _tonemap.mode.overrideState = false;
                     _tonemap.active = false;
@@ -90,7 +90,7 @@ namespace RealView.Game
                 {
                     _tonemap.active = true;
                     _tonemap.mode.overrideState = true;
-                    _tonemap.mode.value = v.Tonemap == Tonemapper.ACES
+                    _tonemap.mode.value = look.Tonemap == Tonemapper.ACES
                         ? TonemappingMode.ACES : TonemappingMode.Neutral;
                 }
 
@@ -167,7 +167,7 @@ namespace RealView.Game
 
         /// <summary>
         /// Cameras only re-read the volumes that apply to them on demand
-        /// (Manual vs EveryFrame), so toggling a profile needs an update or the
+        /// (ViaScripting vs EveryFrame), so toggling a profile needs an update or the
         /// change waits for whatever moves the camera next.
         /// </summary>
         static void RefreshCameras()
