@@ -80,7 +80,7 @@ internal sealed class Engine
     public void Initialize()
     {
         Prefs.Init();
-        Log.Msg($"RealView 1.3.0 loading. Mode {Prefs.Mode.Value}, smoothing {Prefs.Smoothing.Value}.");
+        Log.Msg($"RealView {RealViewMod.Version} loading. Mode {Prefs.Mode.Value}, smoothing {Prefs.Smoothing.Value}.");
 
         BoneLib.Hooking.OnMarrowGameStarted += TryStartup;
         BoneLib.Hooking.OnLevelLoading += _ => Log.Soft("Level loading", OnLevelLoading);
@@ -151,8 +151,8 @@ internal sealed class Engine
         Smooth.Apply();
 
         bool on = Prefs.Smoothing.Value != SmoothLevel.Off;
-        bool quiet = Prefs.Smoothing.Value == SmoothLevel.Max;
-        LogShield.Apply(on && Prefs.LogShield.Value, on && Prefs.ScriptGuard.Value, Prefs.SwitchOffBroken.Value, quiet);
+        bool max = Prefs.Smoothing.Value == SmoothLevel.Max;
+        LogShield.Apply(on && Prefs.LogShield.Value, on && Prefs.ScriptGuard.Value, Prefs.SwitchOffBroken.Value, max);
     }
 
     private void TryStartup()
@@ -500,8 +500,8 @@ internal sealed class Engine
     /// <summary>Green at target, amber just under, red well under. Plain colour tags keep the HUD dependency-free.</summary>
     public static string FpsColor(float fps, float target)
     {
-        float k = target <= 0f ? 1f : fps / target;
-        return k >= 0.97f ? "#7CFF8A" : k >= 0.85f ? "#FFD34D" : "#FF6B6B";
+        float ratio = target <= 0f ? 1f : fps / target;
+        return ratio >= 0.97f ? "#7CFF8A" : ratio >= 0.85f ? "#FFD34D" : "#FF6B6B";
     }
 
     public string HudText()
@@ -771,10 +771,10 @@ internal sealed class Engine
 
     private static void AfterGameApplied()
     {
-        var e = Instance;
-        if (e == null) return;
-        e.Graphics.OnGameApplied();
-        e.Sharpen.MarkDirty();
+        var engine = Instance;
+        if (engine == null) return;
+        engine.Graphics.OnGameApplied();
+        engine.Sharpen.MarkDirty();
     }
 
     private static void AfterGameFoveation() => Instance?.Graphics.OnGameFoveationApplied();
@@ -785,15 +785,15 @@ internal sealed class Engine
 
     private static void AfterGameMenuChange()
     {
-        var e = Instance;
-        if (e == null || !e.Graphics.Managing) return;
-        e.Graphics.OnGameMenuChanged();
+        var engine = Instance;
+        if (engine == null || !engine.Graphics.Managing) return;
+        engine.Graphics.OnGameMenuChanged();
         // The player's change in the game's menu does not stick while we manage graphics,
         // so tell them why now and then.
         if (Clock.Now - _menuHintAt > 20f)
         {
             _menuHintAt = Clock.Now;
-            e.Notify("RealView is managing graphics. Set its Quality Mode to Off to use the game's menu.");
+            engine.Notify("RealView is managing graphics. Set its Quality Mode to Off to use the game's menu.");
         }
     }
 }

@@ -14,7 +14,7 @@ namespace RealView.UI
     /// <summary>The BoneMenu page: status line, stats, presets, tuning pages, and tools.</summary>
     internal sealed class RealViewMenu
     {
-        private readonly Engine _e;
+        private readonly Engine _engine;
         private float _nextRefresh;
 
         private Page _root;
@@ -39,7 +39,7 @@ namespace RealView.UI
 
         public RealViewMenu(Engine engine)
         {
-            _e = engine;
+            _engine = engine;
         }
 
         // ------------------------------------------------------------------
@@ -64,13 +64,13 @@ namespace RealView.UI
             BindEnum(_root, "Quality Mode", Green, Prefs.Mode, delegate(QualityMode _)
             {
                 Prefs.SaveSoon();
-                _e.ApplyGraphicsMode(true);
+                _engine.ApplyGraphicsMode(true);
             }).SetTooltip("Auto holds your headset's frame rate. Off gives control back to the game.");
 
             BindEnum(_root, "Smoothing", Green, Prefs.Smoothing, delegate(SmoothLevel v)
             {
                 OnSmoothingChanged();
-                _e.Notify("Smoothing: " + v);
+                _engine.Notify("Smoothing: " + v);
             }).SetTooltip("Stutter and lag fixes. Smooth is recommended; Max is strongest.");
 
             BindEnum(_root, "Look", Orange, Prefs.Look, delegate(LookPreset _) { OnLookChanged(); });
@@ -142,8 +142,8 @@ namespace RealView.UI
             _statGame = Label(page, Gray);
             page.CreateFunction("Reset stats", Red, delegate
             {
-                _e.Perf.Frames.Clear();
-                _e.Perf.Stutters.Clear();
+                _engine.Perf.Frames.Clear();
+                _engine.Perf.Stutters.Clear();
             });
         }
 
@@ -152,22 +152,22 @@ namespace RealView.UI
             var page = Sub("Auto Tuner", Purple);
             _autoTier = Label(page, Purple);
             _autoLast = Label(page, Gray);
-            BindEnum(page, "Target FPS", Purple, Prefs.Target, delegate { _e.OnAutoSettingsChanged(); })
+            BindEnum(page, "Target FPS", Purple, Prefs.Target, delegate { _engine.OnAutoSettingsChanged(); })
                 .SetTooltip("Headset = your headset's refresh rate.");
-            BindEnum(page, "Reaction", Purple, Prefs.AutoSpeed, delegate { _e.OnAutoSettingsChanged(); })
+            BindEnum(page, "Reaction", Purple, Prefs.AutoSpeed, delegate { _engine.OnAutoSettingsChanged(); })
                 .SetTooltip("Gentle changes less often, Fast reacts sooner.");
-            BindInt(page, "Lowest Tier", Purple, Prefs.MinTier, 1, 0, TierTable.Count - 1, _e.OnAutoSettingsChanged)
+            BindInt(page, "Lowest Tier", Purple, Prefs.MinTier, 1, 0, TierTable.Count - 1, _engine.OnAutoSettingsChanged)
                 .SetTooltip("0 Potato, 1 Performance, 2 Low, 3 Balanced, 4 Quality, 5 Ultra, 6 Extreme");
-            BindInt(page, "Highest Tier", Purple, Prefs.MaxTier, 1, 0, TierTable.Count - 1, _e.OnAutoSettingsChanged)
+            BindInt(page, "Highest Tier", Purple, Prefs.MaxTier, 1, 0, TierTable.Count - 1, _engine.OnAutoSettingsChanged)
                 .SetTooltip("0 Potato, 1 Performance, 2 Low, 3 Balanced, 4 Quality, 5 Ultra, 6 Extreme");
-            BindBool(page, "Lock Resolution", Purple, Prefs.LockResolution, _e.OnAutoSettingsChanged)
+            BindBool(page, "Lock Resolution", Purple, Prefs.LockResolution, _engine.OnAutoSettingsChanged)
                 .SetTooltip("Keep your Custom render scale and MSAA; Auto only changes effects (no resolution hitches).");
-            BindBool(page, "Lock Foveation", Purple, Prefs.LockFoveation, _e.OnAutoSettingsChanged);
+            BindBool(page, "Lock Foveation", Purple, Prefs.LockFoveation, _engine.OnAutoSettingsChanged);
             page.CreateFunction("Forget Learned Tier", Red, delegate
             {
                 Prefs.LastAutoTier.Value = -1;
-                _e.OnAutoSettingsChanged();
-                _e.Notify("Auto will re-learn from your settings.");
+                _engine.OnAutoSettingsChanged();
+                _engine.Notify("Auto will re-learn from your settings.");
             });
         }
 
@@ -175,50 +175,50 @@ namespace RealView.UI
         {
             var page = Sub("Custom Graphics", Accent);
             page.CreateFunction("Used by Custom mode", Gray, delegate { }).SetTooltip("Auto also keeps these when Lock Resolution/Foveation is on.");
-            BindInt(page, "Render Scale %", Accent, Prefs.RenderScale, 5, 50, 200, _e.OnCustomChanged)
+            BindInt(page, "Render Scale %", Accent, Prefs.RenderScale, 5, GraphicsProfile.MinRenderScale, GraphicsProfile.MaxRenderScale, _engine.OnCustomChanged)
                 .SetTooltip("Above 100 = supersampling: sharper, heavier.");
 
             var msaa = page.CreateEnum("MSAA", Accent, ToMsaa(Prefs.Msaa.Value), delegate(Enum v)
             {
                 Prefs.Msaa.Value = FromMsaa((MsaaOption)v);
-                _e.OnCustomChanged();
+                _engine.OnCustomChanged();
             });
             _syncers.Add(() => SetEnum(msaa, ToMsaa(Prefs.Msaa.Value)));
 
-            BindEnum(page, "SMAA", Accent, Prefs.Smaa, delegate { _e.OnCustomChanged(); });
-            BindEnum(page, "Shadows", Accent, Prefs.Shadows, delegate { _e.OnCustomChanged(); });
-            BindInt(page, "Shadow Cascades", Accent, Prefs.ShadowCascades, 1, 1, 4, _e.OnCustomChanged);
-            BindEnum(page, "Ambient Occlusion", Accent, Prefs.Hbao, delegate { _e.OnCustomChanged(); });
-            BindEnum(page, "Reflections", Accent, Prefs.Ssr, delegate { _e.OnCustomChanged(); });
-            BindEnum(page, "Volumetrics", Accent, Prefs.Volumetrics, delegate { _e.OnCustomChanged(); });
-            BindEnum(page, "Bloom", Accent, Prefs.Bloom, delegate { _e.OnCustomChanged(); });
-            BindInt(page, "Detail Distance %", Accent, Prefs.LodBias, 25, 50, 400, _e.OnCustomChanged);
-            BindEnum(page, "Foveation", Accent, Prefs.FoveationLevel, delegate { _e.OnCustomChanged(); })
+            BindEnum(page, "SMAA", Accent, Prefs.Smaa, delegate { _engine.OnCustomChanged(); });
+            BindEnum(page, "Shadows", Accent, Prefs.Shadows, delegate { _engine.OnCustomChanged(); });
+            BindInt(page, "Shadow Cascades", Accent, Prefs.ShadowCascades, 1, 1, 4, _engine.OnCustomChanged);
+            BindEnum(page, "Ambient Occlusion", Accent, Prefs.Hbao, delegate { _engine.OnCustomChanged(); });
+            BindEnum(page, "Reflections", Accent, Prefs.Ssr, delegate { _engine.OnCustomChanged(); });
+            BindEnum(page, "Volumetrics", Accent, Prefs.Volumetrics, delegate { _engine.OnCustomChanged(); });
+            BindEnum(page, "Bloom", Accent, Prefs.Bloom, delegate { _engine.OnCustomChanged(); });
+            BindInt(page, "Detail Distance %", Accent, Prefs.LodBias, 25, GraphicsProfile.MinLodBias, GraphicsProfile.MaxLodBias, _engine.OnCustomChanged);
+            BindEnum(page, "Foveation", Accent, Prefs.FoveationLevel, delegate { _engine.OnCustomChanged(); })
                 .SetTooltip("Full detail in the centre, less at the edges. Big FPS win on NVIDIA RTX.");
-            BindFloat(page, "Texture Sharpness", Accent, Prefs.TextureSharpness, 0.05f, 0.0f, 1.0f, _e.OnCustomChanged)
+            BindFloat(page, "Texture Sharpness", Accent, Prefs.TextureSharpness, 0.05f, 0.0f, 1.0f, _engine.OnCustomChanged)
                 .SetTooltip("Crisper surfaces at a distance. 0.3-0.5 looks best in VR.");
-            BindBool(page, "16x Anisotropic", Accent, Prefs.Anisotropic, _e.OnCustomChanged);
+            BindBool(page, "16x Anisotropic", Accent, Prefs.Anisotropic, _engine.OnCustomChanged);
 
             page.CreateFunction("Copy My Game Settings", Yellow, delegate
             {
-                if (_e.Graphics.RefreshOriginal() == null) return;
-                Prefs.SetCustomProfile(_e.Graphics.Original with { TextureSharpness = Prefs.TextureSharpness.Value, Anisotropic16x = Prefs.Anisotropic.Value });
+                if (_engine.Graphics.RefreshOriginal() == null) return;
+                Prefs.SetCustomProfile(_engine.Graphics.Original with { TextureSharpness = Prefs.TextureSharpness.Value, Anisotropic16x = Prefs.Anisotropic.Value });
                 SyncAll();
-                _e.OnCustomChanged();
-                _e.Notify("Custom = your BONELAB settings");
+                _engine.OnCustomChanged();
+                _engine.Notify("Custom = your BONELAB settings");
             });
 
             page.CreateFunction("Copy What's Active Now", Yellow, delegate
             {
-                if (_e.Graphics.Applied == null)
+                if (_engine.Graphics.Applied == null)
                 {
-                    _e.Notify("The game is in control (Quality Mode Off)");
+                    _engine.Notify("The game is in control (Quality Mode Off)");
                     return;
                 }
-                Prefs.SetCustomProfile(_e.ActiveBase ?? _e.Graphics.Applied);
+                Prefs.SetCustomProfile(_engine.ActiveBase ?? _engine.Graphics.Applied);
                 SyncAll();
-                _e.OnCustomChanged();
-                _e.Notify("Custom = the active settings");
+                _engine.OnCustomChanged();
+                _engine.Notify("Custom = the active settings");
             });
 
             for (int slot = 1; slot <= 3; slot++)
@@ -228,19 +228,19 @@ namespace RealView.UI
                 {
                     Prefs.Slot(s).Value = Prefs.CustomProfile().Serialize();
                     Prefs.SaveSoon();
-                    _e.Notify("Saved Custom to slot " + s);
+                    _engine.Notify("Saved Custom to slot " + s);
                 });
                 page.CreateFunction("Load Slot " + s, Green, delegate
                 {
                     if (!GraphicsProfile.TryParse(Prefs.Slot(s).Value, out var p))
                     {
-                        _e.Notify("Slot " + s + " is empty");
+                        _engine.Notify("Slot " + s + " is empty");
                         return;
                     }
                     Prefs.SetCustomProfile(p);
                     SyncAll();
-                    _e.OnCustomChanged();
-                    _e.Notify("Loaded slot " + s);
+                    _engine.OnCustomChanged();
+                    _engine.Notify("Loaded slot " + s);
                 });
             }
         }
@@ -252,17 +252,17 @@ namespace RealView.UI
             _extrasDetail = Label(page, Gray);
             _extrasLast = Label(page, Gray);
 
-            BindBool(page, "Sharp Shadows", Blue, Prefs.SharpShadows, _e.OnRealismChanged)
+            BindBool(page, "Sharp Shadows", Blue, Prefs.SharpShadows, _engine.OnRealismChanged)
                 .SetTooltip("Crisper shadow edges in every quality mode (a 4096 shadow map). Little or no frame cost.");
-            BindBool(page, "Far Shadows", Blue, Prefs.FarShadows, _e.OnRealismChanged)
+            BindBool(page, "Far Shadows", Blue, Prefs.FarShadows, _engine.OnRealismChanged)
                 .SetTooltip("Shadows reach 50 m instead of 25 m in the lighter modes. Also uses the sharp shadow map.");
-            BindEnum(page, "Ambient Shadows", Blue, Prefs.AmbientShadows, delegate { _e.OnRealismChanged(); })
+            BindEnum(page, "Ambient Shadows", Blue, Prefs.AmbientShadows, delegate { _engine.OnRealismChanged(); })
                 .SetTooltip("Soft shadows where objects meet the floor and walls. Lite is subtle, Full is the game's normal strength. Roughly 1 to 2.5 ms a frame.");
-            BindFloat(page, "Ambient Strength", Blue, Prefs.AmbientStrength, 0.1f, 0.5f, 2.0f, _e.OnRealismChanged)
+            BindFloat(page, "Ambient Strength", Blue, Prefs.AmbientStrength, 0.1f, 0.5f, 2.0f, _engine.OnRealismChanged)
                 .SetTooltip("How dark the ambient shadows are. 1 is the tuned value.");
-            BindEnum(page, "Reflections", Blue, Prefs.ExtraReflections, delegate { _e.OnRealismChanged(); })
+            BindEnum(page, "Reflections", Blue, Prefs.ExtraReflections, delegate { _engine.OnRealismChanged(); })
                 .SetTooltip("Reflections on shiny floors and metal. Lite is the game's low level, Full its medium. Roughly 1 to 2 ms a frame.");
-            BindBool(page, "Smart Budget", Green, Prefs.SmartBudget, _e.OnRealismChanged)
+            BindBool(page, "Smart Budget", Green, Prefs.SmartBudget, _engine.OnRealismChanged)
                 .SetTooltip("When frames are being missed, ambient shadows pause first and reflections second. They come back when there is headroom.");
             page.CreateFunction("What Does It Cost?", Gray, delegate
             {
@@ -293,8 +293,8 @@ namespace RealView.UI
                 "Off by default. Also switches the broken script off. Never touches your player rig or the game's systems.");
             page.CreateFunction("Clean Memory Now", Yellow, delegate
             {
-                _e.Smooth.CleanMemory("request");
-                _e.Smooth.ReleaseUnusedAssets("request");
+                _engine.Smooth.CleanMemory("request");
+                _engine.Smooth.ReleaseUnusedAssets("request");
             }).SetTooltip("Collects garbage and drops assets nothing uses. Causes a short pause: use it while standing still.");
         }
 
@@ -320,8 +320,8 @@ namespace RealView.UI
                 .SetTooltip("Off by default. Also removes unused items the level itself placed, which can be part of the map or its story.");
             _cleanNow = page.CreateFunction("Clean Now", Yellow, delegate
             {
-                _e.Cleaner.CleanNow();
-                _e.Notify("Cleaning what you have not used for " + _e.Cleaner.BoostMinutes().ToString("0.#") + " min");
+                _engine.Cleaner.CleanNow();
+                _engine.Notify("Cleaning what you have not used for " + _engine.Cleaner.BoostMinutes().ToString("0.#") + " min");
             });
             _cleanNow.SetTooltip("Right now, removes what has gone unused for a quarter of the time above (still never what you hold or look at).");
         }
@@ -333,7 +333,7 @@ namespace RealView.UI
             BindFloat(page, "Strength", Orange, Prefs.LookStrength, 0.1f, 0f, 1f, delegate
             {
                 Prefs.SaveSoon();
-                _e.Look.Apply();
+                _engine.Look.Apply();
             });
             BindFloat(page, "Exposure", Orange, Prefs.Exposure, 0.05f, -1f, 1f, SwitchLookToCustom);
             BindFloat(page, "Contrast", Orange, Prefs.Contrast, 2f, -50f, 50f, SwitchLookToCustom);
@@ -345,16 +345,16 @@ namespace RealView.UI
                 .SetTooltip("Keep the level's tonemapping, or force Neutral / ACES (filmic).");
 
             _sharpenState = Label(page, Gray);
-            _sharpenToggle = page.CreateBool("Sharpen (experimental)", Orange, _e.Sharpen.Wanted, OnSharpenToggled);
+            _sharpenToggle = page.CreateBool("Sharpen (experimental)", Orange, _engine.Sharpen.Wanted, OnSharpenToggled);
             _sharpenToggle.SetTooltip("Sharpens the picture with the upscaler built into the game's renderer. Costs a little GPU time. You are asked to confirm it looks right; otherwise it switches itself off.");
             _syncers.Add(() =>
             {
-                if (_sharpenToggle.Value != _e.Sharpen.Wanted) _sharpenToggle.Value = _e.Sharpen.Wanted;
+                if (_sharpenToggle.Value != _engine.Sharpen.Wanted) _sharpenToggle.Value = _engine.Sharpen.Wanted;
             });
             BindFloat(page, "Sharpen Strength", Orange, Prefs.SharpenStrength, 0.1f, 0.3f, 1.0f, delegate
             {
                 Prefs.SaveSoon();
-                _e.Sharpen.Apply();
+                _engine.Sharpen.Apply();
             }).SetTooltip("Too high makes fine detail shimmer. 0.7-0.9 is a good range.");
         }
 
@@ -365,7 +365,7 @@ namespace RealView.UI
             page.CreateFunction("Start", Green, delegate
             {
                 int n = LagFinder.Start(Prefs.LagFinderDeep.Value);
-                _e.Notify(n == 0 ? "Lag Finder: no mod update loops found" : "Lag Finder timing " + n + " mod callbacks");
+                _engine.Notify(n == 0 ? "Lag Finder: no mod update loops found" : "Lag Finder timing " + n + " mod callbacks");
             }).SetTooltip("Play normally for a minute, then check the list.");
             page.CreateFunction("Stop", Red, LagFinder.Stop);
             page.CreateFunction("Reset Numbers", Yellow, delegate { LagFinder.Ledger.Reset(); });
@@ -374,7 +374,7 @@ namespace RealView.UI
             {
                 var path = LagFinder.WriteReport(Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "RealView"));
                 Log.Msg("Lag report written to " + path);
-                _e.Notify("Report saved in UserData/RealView");
+                _engine.Notify("Report saved in UserData/RealView");
             });
             for (int i = 0; i < LagRows; i++)
             {
@@ -397,7 +397,7 @@ namespace RealView.UI
             page.CreateFunction("Turn Broken Scripts Back On", Green, delegate
             {
                 int n = ScriptGuard.RestoreSwitchedOff();
-                _e.Notify(n == 0 ? "No scripts are switched off" : "Turned " + n + " script(s) back on");
+                _engine.Notify(n == 0 ? "No scripts are switched off" : "Turned " + n + " script(s) back on");
             });
             page.CreateFunction("Most repeated messages:", Gray, delegate { });
             for (int i = 0; i < SpamRows; i++) _spamRows.Add(Label(page, Gray));
@@ -420,22 +420,22 @@ namespace RealView.UI
             _memoryState = Label(page, Gray);
             _lastSession = page.CreateFunction("…", Gray, delegate
             {
-                var d = SessionWatch.LastSessionDetails;
-                Menu.DisplayDialog("Last session", d.Length > 0 ? d : SessionWatch.LastSessionSummary, null, null, null);
+                var details = SessionWatch.LastSessionDetails;
+                Menu.DisplayDialog("Last session", details.Length > 0 ? details : SessionWatch.LastSessionSummary, null, null, null);
             });
             page.CreateFunction("Give Graphics Back To Game", Yellow, delegate
             {
                 Prefs.Mode.Value = QualityMode.Off;
                 SyncAll();
                 Prefs.SaveSoon();
-                _e.ApplyGraphicsMode(true);
+                _engine.ApplyGraphicsMode(true);
             });
             page.CreateFunction("Write Diagnostics To Log", Gray, WriteDiagnostics);
             page.CreateFunction("Reset RealView Settings", Red, delegate
             {
                 Menu.DisplayDialog("Reset RealView?", "All RealView settings go back to defaults.", null, ResetAll, null);
             });
-            page.CreateFunction("RealView 1.3.0 · Made By Robin", Accent, delegate { });
+            page.CreateFunction("RealView " + RealViewMod.Version + " · Made By Robin", Accent, delegate { });
         }
 
         // ------------------------------------------------------------------
@@ -443,14 +443,14 @@ namespace RealView.UI
 
         private void Refresh()
         {
-            var perf = _e.Perf;
+            var perf = _engine.Perf;
             float target = 1f / perf.TargetInterval;
             float fps = perf.Frames.AverageFps(1f);
             float low = perf.Frames.PercentileLowFps(1f, 10f);
             float now = Time.unscaledTime;
 
-            _status.ElementName = _e.Started
-                ? fps.ToString("0") + " FPS · " + _e.ModeLabel()
+            _status.ElementName = _engine.Started
+                ? fps.ToString("0") + " FPS · " + _engine.ModeLabel()
                 : "Waiting for the game…";
             _status.ElementColor = ColorFor(fps, target);
 
@@ -460,37 +460,37 @@ namespace RealView.UI
             Set(_statGpu, perf.GpuKnown ? "GPU " + perf.GpuMs.ToString("0.0") + " ms" : "GPU time not reported by headset");
             // Hz is the headset's refresh rate, so there is a separate PC FPS line above.
             Set(_statTarget, "Refresh " + perf.RefreshRate.ToString("0") + " Hz" + (perf.RefreshFromHeadset ? "" : " (assumed)"));
-            Set(_statMode, _e.ModeLabel());
+            Set(_statMode, _engine.ModeLabel());
             Set(_statHitch, "Hitches/min " + perf.Stutters.PerMinute(now, 60f).ToString("0"));
             var top = perf.Stutters.Count(now, 60f).OrderByDescending(kv => kv.Value).Take(3)
                 .Select(kv => StutterClassifier.Describe(kv.Key) + " " + kv.Value);
             Set(_statCauses, "Causes: " + (top.Any() ? string.Join(", ", top) : "none"));
-            Set(_statGc, "GC: " + _e.Smooth.GcStatus + ", last " + _e.Smooth.LastGcMs.ToString("0") + " ms");
+            Set(_statGc, "GC: " + _engine.Smooth.GcStatus + ", last " + _engine.Smooth.LastGcMs.ToString("0") + " ms");
             Set(_statLogs, "Game logs " + LogShield.LogsPerSecond.ToString("0.#") + "/s, " + LogShield.Blocked.ToString("N0") + " blocked");
             Set(_statDropped, "Dropped frames " + perf.DroppedFrames.ToString("N0"));
-            var mem = _e.Memory;
+            var mem = _engine.Memory;
             var memCol = mem.Level == MemoryLevel.Critical ? Red : mem.Level == MemoryLevel.Low ? Yellow : Gray;
             Set(_statMemory, Prefs.MemoryGuard.Value ? mem.Status : "Memory Guard off", memCol);
             Set(_memoryState, Prefs.MemoryGuard.Value ? mem.Status : "Memory Guard off", memCol);
             Set(_lastSession, "Last session: " + SessionWatch.LastSessionSummary);
             Set(_statGame, mem.GameStatus);
-            var cl = _e.Cleaner;
-            Set(_cleanState, cl.Status, cl.Broken ? Red : Prefs.Cleaner.Value ? Teal : Gray);
-            Set(_cleanTotals, cl.Totals);
-            Set(_cleanLast, cl.LastAction);
+            var cleaner = _engine.Cleaner;
+            Set(_cleanState, cleaner.Status, cleaner.Broken ? Red : Prefs.Cleaner.Value ? Teal : Gray);
+            Set(_cleanTotals, cleaner.Totals);
+            Set(_cleanLast, cleaner.LastAction);
             Set(_cleanGame, mem.GameStatus);
-            Set(_cleanNow, "Clean Now (unused " + cl.BoostMinutes().ToString("0.#") + "+ min)");
-            Set(_sharpenState, _e.Sharpen.Status, _e.Sharpen.OnTrial ? Yellow : Gray);
-            var extrasLine = _e.ExtrasStatus();
+            Set(_cleanNow, "Clean Now (unused " + cleaner.BoostMinutes().ToString("0.#") + "+ min)");
+            Set(_sharpenState, _engine.Sharpen.Status, _engine.Sharpen.OnTrial ? Yellow : Gray);
+            var extrasLine = _engine.ExtrasStatus();
             Set(_extrasState, extrasLine, extrasLine.StartsWith("On", System.StringComparison.Ordinal) ? Blue : extrasLine.Contains("aused") ? Yellow : Gray);
-            Set(_extrasDetail, _e.Graphics.Managing ? "Now: " + _e.Graphics.TuningStatus : "");
-            Set(_extrasLast, string.IsNullOrEmpty(_e.LastExtrasChange) ? "" : "Budget: " + _e.LastExtrasChange);
+            Set(_extrasDetail, _engine.Graphics.Managing ? "Now: " + _engine.Graphics.TuningStatus : "");
+            Set(_extrasLast, string.IsNullOrEmpty(_engine.LastExtrasChange) ? "" : "Budget: " + _engine.LastExtrasChange);
 
-            var gov = _e.Governor;
+            var gov = _engine.Governor;
             Set(_autoTier, gov != null ? "Tier " + gov.Tier + ": " + TierTable.Name(gov.Tier) + (gov.CpuLimited ? " · CPU-limited" : "") : "Auto is not the active mode (" + Prefs.Mode.Value + ")", Purple);
-            Set(_autoLast, string.IsNullOrEmpty(_e.LastAutoChange) ? "No changes yet" : _e.LastAutoChange);
+            Set(_autoLast, string.IsNullOrEmpty(_engine.LastAutoChange) ? "No changes yet" : _engine.LastAutoChange);
 
-            Set(_smoothGc, "GC: " + _e.Smooth.GcStatus);
+            Set(_smoothGc, "GC: " + _engine.Smooth.GcStatus);
             RefreshLag();
             RefreshShield();
         }
@@ -545,7 +545,7 @@ namespace RealView.UI
                 : "Stopped (last results below)");
 
             var mods = LagFinder.Ledger.RankMods();
-            float budgetMs = _e.Perf.TargetInterval * 1000f;
+            float budgetMs = _engine.Perf.TargetInterval * 1000f;
             for (int i = 0; i < _lagRows.Count; i++)
             {
                 if (i >= mods.Count)
@@ -592,37 +592,37 @@ namespace RealView.UI
         {
             Prefs.SaveSoon();
             SyncAll();
-            _e.ApplySmoothing();
+            _engine.ApplySmoothing();
         }
 
         private void OnLookChanged()
         {
             Prefs.SaveSoon();
             SyncAll();
-            _e.Look.Apply();
+            _engine.Look.Apply();
         }
 
         private void OnSharpenToggled(bool on)
         {
             if (!on)
             {
-                _e.Sharpen.SwitchOff();
+                _engine.Sharpen.SwitchOff();
                 return;
             }
-            _e.Sharpen.StartTrial();
+            _engine.Sharpen.StartTrial();
             Menu.DisplayDialog("Sharpen is on",
                 "Does the picture look right in BOTH eyes? Press Yes to keep it. "
                 + "If you do nothing it switches itself off in 20 seconds.",
                 null,
                 delegate
                 {
-                    bool kept = _e.Sharpen.Confirm();
+                    bool kept = _engine.Sharpen.Confirm();
                     SyncAll();
-                    _e.Notify(kept ? "Sharpen kept on" : "Too late: Sharpen is off. Switch it on again to keep it.");
+                    _engine.Notify(kept ? "Sharpen kept on" : "Too late: Sharpen is off. Switch it on again to keep it.");
                 },
                 delegate
                 {
-                    _e.Sharpen.SwitchOff();
+                    _engine.Sharpen.SwitchOff();
                     SyncAll();
                 });
         }
@@ -641,7 +641,7 @@ namespace RealView.UI
                 SyncAll();
             }
             Prefs.SaveSoon();
-            _e.Look.Apply();
+            _engine.Look.Apply();
         }
 
         // ------------------------------------------------------------------
@@ -696,7 +696,7 @@ namespace RealView.UI
             BindBool(page, name, Green, entry, delegate
             {
                 Prefs.SaveSoon();
-                _e.ApplySmoothing();
+                _engine.ApplySmoothing();
             }).SetTooltip(tooltip);
         }
 
@@ -739,26 +739,26 @@ namespace RealView.UI
         private void WriteDiagnostics()
         {
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine("RealView 1.3.0 diagnostics");
-            sb.AppendLine("Mode " + _e.ModeLabel() + ", smoothing " + Prefs.Smoothing.Value + ", look " + Prefs.Look.Value);
-            sb.AppendLine("Engine: " + _e.Graphics.Describe());
-            sb.AppendLine("Applied: " + (_e.Graphics.Applied?.Serialize() ?? "game control"));
-            sb.AppendLine("Game settings: " + (_e.Graphics.Original?.Serialize() ?? "not captured"));
-            sb.AppendLine("Refresh " + _e.Perf.RefreshRate.ToString("0") + " Hz (headset " + _e.Perf.RefreshFromHeadset + "), GPU " + (_e.Perf.GpuKnown ? _e.Perf.GpuMs.ToString("0.0") + " ms" : "n/a"));
-            sb.AppendLine("GC: " + _e.Smooth.GcStatus + ", manual collections " + _e.Smooth.ManualCollections + ", last " + _e.Smooth.LastGcMs.ToString("0") + " ms");
-            sb.AppendLine(_e.Memory.Describe() + " (guard " + (Prefs.MemoryGuard.Value ? "on" : "off") + ", running lighter " + _e.Smooth.MemoryPressure + ")");
-            sb.AppendLine(_e.Memory.GameStatus + ", " + _e.Memory.GameWorkingSetMb + " MB in RAM");
+            sb.AppendLine("RealView " + RealViewMod.Version + " diagnostics");
+            sb.AppendLine("Mode " + _engine.ModeLabel() + ", smoothing " + Prefs.Smoothing.Value + ", look " + Prefs.Look.Value);
+            sb.AppendLine("Engine: " + _engine.Graphics.Describe());
+            sb.AppendLine("Applied: " + (_engine.Graphics.Applied?.Serialize() ?? "game control"));
+            sb.AppendLine("Game settings: " + (_engine.Graphics.Original?.Serialize() ?? "not captured"));
+            sb.AppendLine("Refresh " + _engine.Perf.RefreshRate.ToString("0") + " Hz (headset " + _engine.Perf.RefreshFromHeadset + "), GPU " + (_engine.Perf.GpuKnown ? _engine.Perf.GpuMs.ToString("0.0") + " ms" : "n/a"));
+            sb.AppendLine("GC: " + _engine.Smooth.GcStatus + ", manual collections " + _engine.Smooth.ManualCollections + ", last " + _engine.Smooth.LastGcMs.ToString("0") + " ms");
+            sb.AppendLine(_engine.Memory.Describe() + " (guard " + (Prefs.MemoryGuard.Value ? "on" : "off") + ", running lighter " + _engine.Smooth.MemoryPressure + ")");
+            sb.AppendLine(_engine.Memory.GameStatus + ", " + _engine.Memory.GameWorkingSetMb + " MB in RAM");
             sb.AppendLine("Smart Cleaner " + (Prefs.Cleaner.Value ? "on" : "off") + " (" + Prefs.CleanerMinutes.Value + " min, unseen only " + Prefs.CleanUnseenOnly.Value + ", free memory " + Prefs.ReclaimMemory.Value + ", map items " + Prefs.CleanMapItems.Value + "): "
-                + "far sooner " + Prefs.CleanFarSooner.Value + "; " + _e.Cleaner.Status + "; " + _e.Cleaner.Totals
-                + "; map items " + _e.Cleaner.MapItems + " (" + _e.Cleaner.MapSpawns + " from spawners); unloading " + (_e.Cleaner.UnloadWorks ? "ok" : "off") + "; played " + _e.Cleaner.PlayMinutes.ToString("0") + " min; last: " + _e.Cleaner.LastAction);
-            sb.AppendLine("Level loads seen " + _e.Levels.Loads + " (stream " + _e.Levels.Status + ", loading " + _e.Smooth.Loading + "), levels scanned " + _e.Cleaner.LevelScans);
-            sb.AppendLine(_e.Sharpen.Status + " (strength " + Prefs.SharpenStrength.Value.ToString("0.##") + ")");
-            sb.AppendLine("Shadows & Reflections: " + _e.ExtrasStatus() + " (sharp " + Prefs.SharpShadows.Value + ", far " + Prefs.FarShadows.Value
+                + "far sooner " + Prefs.CleanFarSooner.Value + "; " + _engine.Cleaner.Status + "; " + _engine.Cleaner.Totals
+                + "; map items " + _engine.Cleaner.MapItems + " (" + _engine.Cleaner.MapSpawns + " from spawners); unloading " + (_engine.Cleaner.UnloadWorks ? "ok" : "off") + "; played " + _engine.Cleaner.PlayMinutes.ToString("0") + " min; last: " + _engine.Cleaner.LastAction);
+            sb.AppendLine("Level loads seen " + _engine.Levels.Loads + " (stream " + _engine.Levels.Status + ", loading " + _engine.Smooth.Loading + "), levels scanned " + _engine.Cleaner.LevelScans);
+            sb.AppendLine(_engine.Sharpen.Status + " (strength " + Prefs.SharpenStrength.Value.ToString("0.##") + ")");
+            sb.AppendLine("Shadows & Reflections: " + _engine.ExtrasStatus() + " (sharp " + Prefs.SharpShadows.Value + ", far " + Prefs.FarShadows.Value
                 + ", ambient " + Prefs.AmbientShadows.Value + " x" + Prefs.AmbientStrength.Value.ToString("0.##") + ", "
-                + "reflections " + Prefs.ExtraReflections.Value + ", budget " + Prefs.SmartBudget.Value + "); step " + _e.ExtrasStep + "/" + _e.Realism.Steps + "; "
-                + _e.Graphics.TuningStatus + "; last: " + (_e.LastExtrasChange.Length > 0 ? _e.LastExtrasChange : "none")
-                + "; base: " + (_e.ActiveBase?.Serialize() ?? "none")
-                + (_e.Graphics.FailedSettings.Length > 0 ? "; refused so far: " + _e.Graphics.FailedSettings : ""));
+                + "reflections " + Prefs.ExtraReflections.Value + ", budget " + Prefs.SmartBudget.Value + "); step " + _engine.ExtrasStep + "/" + _engine.Realism.Steps + "; "
+                + _engine.Graphics.TuningStatus + "; last: " + (_engine.LastExtrasChange.Length > 0 ? _engine.LastExtrasChange : "none")
+                + "; base: " + (_engine.ActiveBase?.Serialize() ?? "none")
+                + (_engine.Graphics.FailedSettings.Length > 0 ? "; refused so far: " + _engine.Graphics.FailedSettings : ""));
             sb.AppendLine("Last session: " + (SessionWatch.LastSessionDetails.Length > 0 ? SessionWatch.LastSessionDetails.Replace('\n', ' ') : SessionWatch.LastSessionSummary));
             sb.AppendLine("Loading priority " + Application.backgroundLoadingPriority + ", upload " + QualitySettings.asyncUploadTimeSlice + " ms / " + QualitySettings.asyncUploadBufferSize + " MB, max delta " + Time.maximumDeltaTime.ToString("0.###"));
             sb.AppendLine("Log handler " + (LogShield.HandlerActive ? "active" : "not installed") + ", blocked " + LogShield.Blocked.ToString("N0") + "/" + LogShield.Seen.ToString("N0"));
@@ -767,12 +767,12 @@ namespace RealView.UI
             {
                 sb.AppendLine("  " + s.Script + " on '" + s.Object + "' at " + s.Site + ": " + s.Errors.ToString("N0") + "+ errors, " + (s.SwitchedOff ? "switched off" : s.Protected ? "protected" : "silenced") + " (" + s.Error + ")");
             }
-            foreach (var kv in _e.Perf.Stutters.Count(Time.unscaledTime, 300f))
+            foreach (var kv in _engine.Perf.Stutters.Count(Time.unscaledTime, 300f))
             {
                 sb.AppendLine("  hitches (5 min) " + StutterClassifier.Describe(kv.Key) + ": " + kv.Value);
             }
             Log.Msg(sb.ToString());
-            _e.Notify("Diagnostics written to the MelonLoader log");
+            _engine.Notify("Diagnostics written to the MelonLoader log");
         }
 
         private void ResetAll()
@@ -782,18 +782,18 @@ namespace RealView.UI
                 e.ResetToDefault();
             }
             // Seed Custom from the game's actual settings so it starts correct.
-            if (_e.Graphics.RefreshOriginal() != null)
+            if (_engine.Graphics.RefreshOriginal() != null)
             {
-                Prefs.SetCustomProfile(_e.Graphics.Original with { TextureSharpness = 0.35f, Anisotropic16x = true });
+                Prefs.SetCustomProfile(_engine.Graphics.Original with { TextureSharpness = 0.35f, Anisotropic16x = true });
                 Prefs.CustomInitialized.Value = true;
             }
             Prefs.SaveNow();
             SyncAll();
-            _e.ApplySmoothing();
-            _e.ApplyGraphicsMode(true);
-            _e.Look.Apply();
-            _e.Sharpen.SwitchOff();
-            _e.Notify("RealView settings reset to defaults");
+            _engine.ApplySmoothing();
+            _engine.ApplyGraphicsMode(true);
+            _engine.Look.Apply();
+            _engine.Sharpen.SwitchOff();
+            _engine.Notify("RealView settings reset to defaults");
         }
 
         // ------------------------------------------------------------------
