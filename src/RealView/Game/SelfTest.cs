@@ -26,7 +26,7 @@ namespace RealView.Game;
 //
 // Keys: boot=15, level, leveltimeout=180, realism=true, gfx=true, shots=true,
 // mechanics=true, live=true, crate, npc, unloadwait=120, level2,
-// smoothing=balanced|thorough|oncemore, aoprobe=true, restoreprobe=true,
+// smoothing=smooth|max, aoprobe=true, restoreprobe=true,
 // gfxscale=2.0, gfxmsaa=8, gfxrounds=3, shotwait=6, fsr=true,
 // fsrsharpness=0.92, sharpen=true, quit=true.
 internal static class SelfTest
@@ -129,7 +129,7 @@ internal static class SelfTest
         }
         if (Get("level2", "").Length > 0 && !engine.Smooth.Loading)
         {
-            // Real Sight should stay on while the game changes levels, with nothing
+            // The realism extras should stay on while the game changes levels, with nothing
             // put there again between them.
             bool carry = On("realism", false);
             var kept = carry
@@ -197,12 +197,12 @@ internal static class SelfTest
         // to spawn again afterwards looking the same as before.
         string crate = Get("crate", Gun);
         Vector3 origin = Origin(out var forward);
-        var sa = new Spawned();
-        var sb = new Spawned();
-        foreach (var part in Spawn(crate, origin + forward * 2f + Vector3.up, sa)) yield return part;
-        foreach (var part in Spawn(crate, origin + forward * 2.5f + Vector3.up, sb)) yield return part;
-        var a = sa.Go;
-        var b = sb.Go;
+        var spnA = new Spawned();
+        var spnB = new Spawned();
+        foreach (var part in Spawn(crate, origin + forward * 2f + Vector3.up, spnA)) yield return part;
+        foreach (var part in Spawn(crate, origin + forward * 2.5f + Vector3.up, spnB)) yield return part;
+        var a = spnA.Go;
+        var b = spnB.Go;
         Check("two copies spawned", a != null && b != null);
         if (a == null || b == null) yield break;
         for (int i = 0; i < 5; i++) yield return null;
@@ -217,9 +217,7 @@ internal static class SelfTest
         Step("visuals", () => visualsBefore = Visuals(a));
         Out("visuals of the first copy: " + visualsBefore);
         // How much the game's own process is using, before and after.
-        long privateBefore;
-        long _;
-        Win32.TryGetProcessMemory(out privateBefore, out _);
+        Win32.TryGetProcessMemory(out long privateBefore, out _);
 
         Step("despawn A", () => EntityOf(a).Despawn());
         Step("despawn B", () => EntityOf(b).Despawn());
@@ -244,21 +242,20 @@ internal static class SelfTest
         Check("assets unloaded", released && !pool._hasTemplateObject, $"{ms:0.00} ms, note '{note}', {PoolState(pool)}");
         float freeUntil = Clock.Now + 3f;
         while (Clock.Now < freeUntil) yield return null;
-        long privateAfter;
-        Win32.TryGetProcessMemory(out privateAfter, out _);
+        Win32.TryGetProcessMemory(out long privateAfter, out _);
         Out($"game memory {privateBefore} MB -> {privateAfter} MB ({privateBefore - privateAfter} MB given back)");
-        var spnCool = new Spawned();
-        foreach (var part in Spawn(crate, origin + forward * 2f + Vector3.up, spnCool)) yield return part;
-        var cool = spnCool.Go;
-        Check("spawns again after the unload", cool != null && pool._hasTemplateObject, PoolState(pool));
-        if (cool == null) yield break;
+        var spnAgain = new Spawned();
+        foreach (var part in Spawn(crate, origin + forward * 2f + Vector3.up, spnAgain)) yield return part;
+        var again = spnAgain.Go;
+        Check("spawns again after the unload", again != null && pool._hasTemplateObject, PoolState(pool));
+        if (again == null) yield break;
         for (int i = 0; i < 10; i++) yield return null;
         string visualsAfter = "";
-        Step("visuals", () => visualsAfter = Visuals(cool));
+        Step("visuals", () => visualsAfter = Visuals(again));
         Check("the new copy looks like the first one",
             visualsAfter == visualsBefore && !visualsAfter.StartsWith("renderers 0"),
             visualsAfter);
-        Step("despawn C", () => EntityOf(cool).Despawn());
+        Step("despawn C", () => EntityOf(again).Despawn());
     }
 
     static IEnumerable Live(Engine engine)
@@ -266,30 +263,30 @@ internal static class SelfTest
         Cleaner cleaner = engine.Cleaner;
         Vector3 origin = Origin(out var forward);
         string npcCrate = Get("npc", Npc);
-        var s1 = new Spawned();
-        var s2 = new Spawned();
-        var s3 = new Spawned();
-        var s4 = new Spawned();
-        foreach (var part in Spawn(Prop, origin - forward * 7f + Vector3.up, s1)) yield return part;
-        foreach (var part in Spawn(Gun, origin + forward * 5f + Vector3.up, s2)) yield return part;
-        foreach (var part in Spawn(Gun, origin - forward * 1.2f + Vector3.up, s3)) yield return part;
-        foreach (var part in Spawn(npcCrate, origin - forward * 9f + Vector3.up * 0.2f, s4)) yield return part;
-        var behind = s1.Go;
-        var front = s2.Go;
-        var near = s3.Go;
-        var npc = s4.Go;
+        var spnBehind = new Spawned();
+        var spnFront = new Spawned();
+        var spnNear = new Spawned();
+        var spnNpc = new Spawned();
+        foreach (var part in Spawn(Prop, origin - forward * 7f + Vector3.up, spnBehind)) yield return part;
+        foreach (var part in Spawn(Gun, origin + forward * 5f + Vector3.up, spnFront)) yield return part;
+        foreach (var part in Spawn(Gun, origin - forward * 1.2f + Vector3.up, spnNear)) yield return part;
+        foreach (var part in Spawn(npcCrate, origin - forward * 9f + Vector3.up * 0.2f, spnNpc)) yield return part;
+        var behind = spnBehind.Go;
+        var front = spnFront.Go;
+        var near = spnNear.Go;
+        var npc = spnNpc.Go;
         Check("live items spawned", behind != null && front != null && near != null && npc != null);
         if (behind == null || front == null || near == null) yield break;
         if (npc == null) yield break;
         for (int i = 0; i < 30; i++) yield return null;
-        string batVisuals = "";
+        string behindVisuals = "";
         Step("describe", () =>
         {
             Out("behind: " + cleaner.Describe(behind.GetComponent<Poolee>()));
             Out("front:  " + cleaner.Describe(front.GetComponent<Poolee>()));
             Out("near:   " + cleaner.Describe(near.GetComponent<Poolee>()));
             Out("npc:    " + cleaner.Describe(npc.GetComponent<Poolee>()));
-            batVisuals = Visuals(behind);
+            behindVisuals = Visuals(behind);
         });
 
         // Everything runs on the cleaner's own clock, so the test drives that
@@ -304,9 +301,7 @@ internal static class SelfTest
         int trimmed = cleaner.Trimmed;
         int unloaded = cleaner.Unloaded;
 
-        long privateBefore;
-        long _;
-        Win32.TryGetProcessMemory(out privateBefore, out _);
+        Win32.TryGetProcessMemory(out long privateBefore, out _);
         float early = Clock.Now + 16f;
         while (Clock.Now < early) yield return null;
         Check("nothing is removed before the idle time",
@@ -319,8 +314,7 @@ internal static class SelfTest
         while (cleaner.Unloaded - unloaded < 2 && Clock.Now < until) yield return null;
         cleaner.TestTimeScale = 1f;
 
-        long privateAfter;
-        Win32.TryGetProcessMemory(out privateAfter, out _);
+        Win32.TryGetProcessMemory(out long privateAfter, out _);
         Out($"cleaner: {cleaner.Status}; {cleaner.Totals}; last: {cleaner.LastAction}; {cleaner.PlayMinutes:0.0} min on its clock");
         Out($"game memory {privateBefore} MB -> {privateAfter} MB ({privateBefore - privateAfter} MB given back)");
         Check("the unused items behind the player were removed",
@@ -348,7 +342,7 @@ internal static class SelfTest
             for (int i = 0; i < 10; i++) yield return null;
             string visuals = "";
             Step("visuals", () => visuals = Visuals(again));
-            Check("and it looks like it did before", visuals == batVisuals && !visuals.StartsWith("renderers 0"), visuals);
+            Check("and it looks like it did before", visuals == behindVisuals && !visuals.StartsWith("renderers 0"), visuals);
         }
         RealView.Settings.Prefs.CleanerMinutes.Value = minutes;
         RealView.Settings.Prefs.Cleaner.Value = wasOn;
@@ -361,7 +355,7 @@ internal static class SelfTest
         int scans = cleaner.LevelScans;
         int loads = engine.Levels.Loads;
         // Optional, so the test can run the same load with the loading smoothing
-        // on (smoothing=balanced|thorough|oncemore).
+        // on (smoothing=smooth|max).
         Settings.SmoothLevel previous = RealView.Settings.Prefs.Smoothing.Value;
         bool smooth = Enum.TryParse<Settings.SmoothLevel>(Get("smoothing", ""), true, out var chosen) &&
                       chosen != Settings.SmoothLevel.Off;
@@ -495,7 +489,7 @@ internal static class SelfTest
             for (int i = 0; i < 10; i++) yield return null;
             // A trial that is never confirmed has to end by itself.
             Step("sharpen second trial", sharpen.StartTrial);
-            float trialEnd = Clock.Now + 20f + 5f;
+            float trialEnd = Clock.Now + SharpenController.TrialSeconds + 5f;
             while (sharpen.OnTrial && Clock.Now < trialEnd) yield return null;
             for (int i = 0; i < 5; i++) yield return null;
             Check("an unconfirmed trial switches itself off",
@@ -533,16 +527,16 @@ internal static class SelfTest
         {
             var h = GetHbao();
             string ao = h == null ? "none" : $"{h.GetQuality()}/{h.GetResolution()}/{h.GetBlurType()}/{h.GetAoIntensity():0.00}";
-            return $"shadow {asset.mainLightShadowmapResolution}/{asset.shadowDistance:0}/{asset.shadowCascadeCount} ssr {asset.enableSSR}/{asset.maxSsrSteps}/{asset.ssrMinMip}/{asset.ssrHitRadius:0.000} ao {HbaoComponent()}/{ao}";
+            return $"shadow {asset.mainLightShadowmapResolution}/{asset.shadowDistance:0}/{asset.shadowCascadeCount} ssr {asset.enableSSR}/{asset.maxSsrSteps}/{asset.ssrMinMip}/{asset.ssrHitRadius:0.000} ao {HbaoFeatureActive()}/{ao}";
         }
 
         string RealState()
         {
             var h = GetHbao();
             string ao = h == null ? "none"
-                : $"{h.GetResolution()}/{h.GetBlurType()}/{h.GetAoIntensity():0.00}" + (HbaoComponent() ? "/" + h.GetQuality().ToString() : "");
+                : $"{h.GetResolution()}/{h.GetBlurType()}/{h.GetAoIntensity():0.00}" + (HbaoFeatureActive() ? "/" + h.GetQuality().ToString() : "");
             string ssr = asset.enableSSR ? $"on/{asset.maxSsrSteps}/{asset.ssrMinMip}/{asset.ssrHitRadius:0.000}" : "off";
-            return $"shadow {asset.mainLightShadowmapResolution}/{asset.shadowDistance:0}/{asset.shadowCascadeCount} ssr {ssr} ao {HbaoComponent()}/{ao} " +
+            return $"shadow {asset.mainLightShadowmapResolution}/{asset.shadowDistance:0}/{asset.shadowCascadeCount} ssr {ssr} ao {HbaoFeatureActive()}/{ao} " +
                    $"scale {asset.renderScale:0.00} msaa {asset.msaaSampleCount} lod {QualitySettings.lodBias:0.00}";
         }
 
@@ -561,8 +555,8 @@ internal static class SelfTest
             wanted != null
                 && Mathf.Abs(asset.renderScale - wanted.RenderScalePercent / 100f) < 0.011f
                 && asset.msaaSampleCount == wanted.Msaa
-                && asset.enableSSR == ((int)wanted.Ssr > -1)
-                && HbaoComponent() == ((int)wanted.Hbao > -1)
+                && asset.enableSSR == (wanted.Ssr > Level.Off)
+                && HbaoFeatureActive() == (wanted.Hbao > Level.Off)
                 && asset.shadowCascadeCount == wanted.ShadowCascades
                 && Mathf.Abs(QualitySettings.lodBias - wanted.LodBiasPercent / 100f) < 0.011f
                 && asset.mainLightShadowmapResolution == (
@@ -578,13 +572,13 @@ internal static class SelfTest
         Step("realism: plain state", () => plain = Snapshot());
         Check("realism: Performance alone has small shadows and no extras",
             asset.mainLightShadowmapResolution == 1024 && !asset.enableSSR
-                && !HbaoComponent() && gfx.Tuning.IsNone, plain);
+                && !HbaoFeatureActive() && gfx.Tuning.IsNone, plain);
 
         Step("sharp", () => Choose(true, false, Extra.Off, Extra.Off));
         for (int i = 0; i < 10; i++) yield return null;
         Check("realism: Sharp Shadows gives the 4096 map and nothing else",
             asset.mainLightShadowmapResolution == 4096 && Mathf.Abs(asset.shadowDistance - 25f) < 0.5f
-                && !asset.enableSSR && !HbaoComponent(), Snapshot());
+                && !asset.enableSSR && !HbaoFeatureActive(), Snapshot());
         Step("far", () => Choose(false, true, Extra.Off, Extra.Off));
         for (int i = 0; i < 10; i++) yield return null;
         Check("realism: Far Shadows reach 50 m on the sharp map",
@@ -597,7 +591,7 @@ internal static class SelfTest
         for (int i = 0; i < 10; i++) yield return null;
         var ao = GetHbao();
         Check("realism: Ambient Shadows Lite is the game's low level at the subtle strength",
-            ao != null && HbaoComponent()
+            ao != null && HbaoFeatureActive()
                 && ao.GetResolution() == Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Resolution.Full
                 && ao.GetBlurType() == Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.BlurType.None
                 && ao.GetQuality() == Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Quality.Low
@@ -660,27 +654,27 @@ internal static class SelfTest
             };
             string PendingState()
                 => $"pendingFull {pendingFull?.GetValue(gfx)} fields {(pendingFields?.GetValue(gfx) as System.Collections.Generic.HashSet<string>)?.Count}";
-            foreach (var (label, go) in probes)
+            foreach (var (label, probe) in probes)
             {
                 Step("probe off", () => Choose(true, false, Extra.Off, Extra.Off));
                 for (int i = 0; i < 5; i++) yield return null;
                 Step("probe on", () => Choose(true, false, Extra.Lite, Extra.Off));
                 for (int i = 0; i < 5; i++) yield return null;
                 var trail = new System.Text.StringBuilder(
-                    $"start on {HbaoComponent()} saved {GameSetting()} {PendingState()}; ");
-                Step("probe " + label, go);
-                trail.Append($"same frame on {HbaoComponent()} saved {GameSetting()} {PendingState()}; ");
+                    $"start on {HbaoFeatureActive()} saved {GameSetting()} {PendingState()}; ");
+                Step("probe " + label, probe);
+                trail.Append($"same frame on {HbaoFeatureActive()} saved {GameSetting()} {PendingState()}; ");
                 for (int i = 1; i <= 3; i++)
                 {
                     yield return null;
-                    trail.Append($"frame {i} on {HbaoComponent()} {PendingState()}; ");
+                    trail.Append($"frame {i} on {HbaoFeatureActive()} {PendingState()}; ");
                 }
                 float settle = Clock.Now + 2.5f;
                 while (Clock.Now < settle) yield return null;
-                trail.Append($"later on {HbaoComponent()} saved {GameSetting()}");
+                trail.Append($"later on {HbaoFeatureActive()} saved {GameSetting()}");
                 Out($"ao probe [{label}]: {trail}");
                 Check("realism: the effect is on again after [" + label + "]",
-                    HbaoComponent(), trail.ToString());
+                    HbaoFeatureActive(), trail.ToString());
                 Step("probe saved back", () =>
                 {
                     using (GraphicsController.HoldSavedSettings())
@@ -693,7 +687,7 @@ internal static class SelfTest
         Step("ambient full", () => Choose(true, false, Extra.Full, Extra.Off));
         for (int i = 0; i < 10; i++) yield return null;
         Check("realism: Ambient Shadows Full is the game's medium at its own strength",
-            ao != null && HbaoComponent()
+            ao != null && HbaoFeatureActive()
                 && ao.GetResolution() == Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Resolution.Full
                 && ao.GetBlurType() == Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.BlurType.None
                 && ao.GetQuality() == Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Quality.Medium
@@ -701,7 +695,7 @@ internal static class SelfTest
         Step("reflections lite", () => Choose(true, false, Extra.Off, Extra.Lite));
         for (int i = 0; i < 10; i++) yield return null;
         Check("realism: Reflections Lite is the game's low level, and ambient shadows are off again with their strength put back",
-            asset.enableSSR && asset.maxSsrSteps == 10 && !HbaoComponent()
+            asset.enableSSR && asset.maxSsrSteps == 10 && !HbaoFeatureActive()
                 && ao != null && Mathf.Abs(ao.GetAoIntensity() - 2f) < 0.02f, Snapshot());
         Step("reflections full", () => Choose(true, false, Extra.Off, Extra.Full));
         for (int i = 0; i < 10; i++) yield return null;
@@ -731,7 +725,7 @@ internal static class SelfTest
         var handler = typeof(Engine).GetMethod("OnWindow", BindingFlags.NonPublic | BindingFlags.Instance);
         string aoOn = Snapshot();
         Check("realism: all extras on",
-            engine.Extras != null && engine.Extras.Tier == 2 && HbaoComponent() && asset.enableSSR
+            engine.Extras != null && engine.Extras.Tier == 2 && HbaoFeatureActive() && asset.enableSSR
                 && Mathf.Abs(asset.shadowDistance - 50f) < 0.5f,
             aoOn + " :: " + engine.ExtrasStatus());
         if (handler != null && engine.Extras != null)
@@ -743,7 +737,7 @@ internal static class SelfTest
                 int tier = engine.Extras.Tier;
                 handler.Invoke(engine, new object[] { virtualClock += 2f, new RealView.Core.WindowSample(0.5f, false) });
                 if (engine.Extras.Tier != tier)
-                    order.Add($"{engine.Extras.Tier}: ao {HbaoComponent()} ssr {asset.enableSSR}");
+                    order.Add($"{engine.Extras.Tier}: ao {HbaoFeatureActive()} ssr {asset.enableSSR}");
             }
             for (int i = 0; i < 10; i++) yield return null;
             Check("realism: missed frames pause ambient shadows first, then reflections",
@@ -757,7 +751,7 @@ internal static class SelfTest
             for (int i = 0; i < 10; i++) yield return null;
             var ao2 = GetHbao();
             Check("realism: a clean stretch brings every extra back, tuned as before",
-                engine.Extras.Tier == 2 && HbaoComponent() && asset.enableSSR && asset.maxSsrSteps == 10
+                engine.Extras.Tier == 2 && HbaoFeatureActive() && asset.enableSSR && asset.maxSsrSteps == 10
                     && ao2 != null && Mathf.Abs(ao2.GetAoIntensity() - 1.2f) < 0.02f,
                 Snapshot() + " :: " + engine.ExtrasStatus());
         }
@@ -767,7 +761,7 @@ internal static class SelfTest
         for (int i = 0; i < 40; i++) yield return null;
         var aoQuality = GetHbao();
         Check("realism: a mode with its own effects keeps them",
-            aoQuality != null && HbaoComponent()
+            aoQuality != null && HbaoFeatureActive()
                 && aoQuality.GetQuality() == Il2CppHorizonBasedAmbientOcclusion.Universal.HBAO.Quality.Medium
                 && Mathf.Abs(aoQuality.GetAoIntensity() - 2f) < 0.02f
                 && asset.maxSsrSteps == 10 && gfx.Tuning.AoIntensity <= 0f,
@@ -1020,7 +1014,7 @@ internal static class SelfTest
     }
 
     // Whether the HBAO render feature is active in the game's renderer.
-    internal static bool HbaoComponent()
+    internal static bool HbaoFeatureActive()
     {
         var data = Il2CppSLZ.Bonelab.SaveData.GraphicsManager.CustomRendererData;
         var features = data != null ? data.rendererFeatures : null;
@@ -1300,39 +1294,39 @@ internal static class SelfTest
         {
             var features = rd.rendererFeatures;
             int fc = features != null ? features.Count : 0;
-            var sb2 = new System.Text.StringBuilder(tag + " renderer features: ");
+            var featureLine = new System.Text.StringBuilder(tag + " renderer features: ");
             for (int i = 0; i < fc; i++)
             {
                 var f = features[i];
-                sb2.Append(f == null ? $"[{i}] null; " : $"[{i}] {f.GetIl2CppType().Name} '{f.name}' active {f.isActive}; ");
+                featureLine.Append(f == null ? $"[{i}] null; " : $"[{i}] {f.GetIl2CppType().Name} '{f.name}' active {f.isActive}; ");
             }
-            Out(sb2.ToString());
+            Out(featureLine.ToString());
         }
         foreach (var (label, profile) in new[] { ("main", Il2CppSLZ.Bonelab.SaveData.GraphicsManager.MainVolumeProfile), ("custom", Il2CppSLZ.Bonelab.SaveData.GraphicsManager.CustomVolumeProfile) })
         {
             if (profile == null) continue;
             var comps = profile.components;
             int cc = comps != null ? comps.Count : 0;
-            var sb2 = new System.Text.StringBuilder($"{tag} {label} profile '{profile.name}': ");
+            var profileLine = new System.Text.StringBuilder($"{tag} {label} profile '{profile.name}': ");
             for (int i = 0; i < cc; i++)
             {
                 var c = comps[i];
                 if (c == null) continue;
-                sb2.Append(c.GetIl2CppType().Name).Append(c.active ? "" : " (off)").Append(", ");
+                profileLine.Append(c.GetIl2CppType().Name).Append(c.active ? "" : " (off)").Append(", ");
             }
-            Out(sb2.ToString());
+            Out(profileLine.ToString());
         }
-        int scenes = 0;
+        int volumeCount = 0;
         var volumes = UnityEngine.Object.FindObjectsOfType<Volume>();
-        var sb3 = new System.Text.StringBuilder(tag + " scene volumes: ");
+        var volumeLine = new System.Text.StringBuilder(tag + " scene volumes: ");
         foreach (var v in volumes)
         {
             if (v == null) continue;
-            scenes++;
-            if (scenes > 12) continue;
-            sb3.Append($"'{v.name}' global {v.isGlobal} prio {v.priority:0} weight {v.weight:0.0} layer {v.gameObject.layer}; ");
+            volumeCount++;
+            if (volumeCount > 12) continue;
+            volumeLine.Append($"'{v.name}' global {v.isGlobal} prio {v.priority:0} weight {v.weight:0.0} layer {v.gameObject.layer}; ");
         }
-        Out(sb3.Append($"total {scenes}").ToString());
+        Out(volumeLine.Append($"total {volumeCount}").ToString());
         int activeLights = 0;
         int shadowLights = 0;
         foreach (var l in UnityEngine.Object.FindObjectsOfType<Light>())
